@@ -25,6 +25,24 @@ namespace Briraria.Host.Contracts
         DenyCapture = 1 << 12,
         CheckClock = 1 << 13,
         OsIntegrity = 1 << 14,
-        CertSha256 = 1 << 15
+        CertSha256 = 1 << 15,
+        UseLegacyNoticeWindow = 1 << 16,
+        DetectRemoteDesktop = 1 << 17,
+        DetectDebugger = 1 << 18,
+
+        // Names the program reads for the bits above.
+        FullscreenSecure = FullScreen,
+        LockingInput = KeyboardHook,
+        LockingCommandKeys = AllowInputMethod,
+        ApplyingPrePresentationControls = DenyCapture,
+        EnforcingOpenPolicy = CloseOtherProcesses,
+        AllowExamClipboardBroker = ClipboardKeys,
+        ReducedActivation = ClipboardClear,
+        HiddenFromTaskSwitcher = HideOtherWindows,
+        BlockClipboard = ClipboardClear,
+        BlockScreenshot = DenyCapture,
+        BlockTaskSwitch = KeyboardHook,
+        ExcludeFromCapture = DenyCapture,
+        DetectVirtualMachine = DeniedVirtualMachine
     }
 }

@@ -59,5 +59,7 @@ namespace Briraria.Host.Contracts
         CertificateMismatch,
         TimedOut,
         Transport,
+        Body,
+        SplitResponse,
     }
 }
