@@ -32,7 +32,7 @@ internal sealed class AudioQueuePlayer : IWavePlayer
 	public PlaybackState PlaybackState { get { return (PlaybackState)_state; } }
 	public WaveFormat OutputWaveFormat { get { return _format ?? throw new InvalidOperationException(a.eo.쨽쨻()); } }
 	public event EventHandler<StoppedEventArgs> PlaybackStopped;
-	public void Init(IWaveProvider waveProvider) { _source = 쩍.쨻(waveProvider); _format = _source.WaveFormat; }
+	public void Init(IWaveProvider waveProvider) { _source = Playback.WaveProviderFactory.EnsurePcm16(waveProvider); _format = _source.WaveFormat; }
 	public void Pause() 
 	{
 		lock (_sync)
@@ -96,7 +96,7 @@ internal sealed class AudioQueuePlayer : IWavePlayer
 		// Partial trailing frames are discarded, so the queue only ever receives whole frames.
 		int read = _source.Read(_scratch.AsSpan(0, size)); read -= read % blockAlign;
 		if (read <= 0) return false;
-		쩎.쨻(_scratch.AsSpan(0, read), _volume);
+		Playback.PcmVolume.Apply(_scratch.AsSpan(0, read), _volume);
 		// Offset 8 is the buffer's data pointer and offset 16 its byte size. Offset 0, read in the
 		// callback, is its capacity.
 		nint audioData = Marshal.ReadIntPtr(buffer, 8);

@@ -620,7 +620,7 @@ internal sealed class WasapiSoundLevelPlayer : IWavePlayer
 
     public void Init(IWaveProvider source)
     {
-        _source = WaveProviderFactory.GetProvider(source);
+        _source = Playback.WaveProviderFactory.EnsurePcm16(source);
         _outputFormat = _source.WaveFormat;
     }
 
@@ -780,7 +780,7 @@ internal sealed class WasapiSoundLevelPlayer : IWavePlayer
 
     internal static void ApplyVolume(Span<byte> buffer, float volume)
     {
-        PcmLevelProcessor.Apply(buffer, volume);
+        Playback.PcmVolume.Apply(buffer, volume);
     }
 
     private void WriteAudio(TaskCompletionSource<Exception?> readyToPlay)
@@ -823,7 +823,7 @@ internal sealed class WasapiSoundLevelPlayer : IWavePlayer
                     break;
                 }
 
-                PcmLevelProcessor.Apply(buffer.AsSpan(0, read), _volume);
+                Playback.PcmVolume.Apply(buffer.AsSpan(0, read), _volume);
                 stream.Write(buffer, 0, read);
                 // Only the first buffer is flushed, so Play can return as soon as audio has
                 // reached the child.

@@ -188,7 +188,7 @@ namespace Briraria
         {
             // The stream is always described as 16-bit, so the source is converted here. format
             // then reflects the converted provider.
-            source = Pcm16.Convert(provider);
+            source = Playback.WaveProviderFactory.EnsurePcm16(provider);
             format = source.WaveFormat;
         }
 
@@ -595,7 +595,7 @@ namespace Briraria
 
             if (frameBytes > 0)
             {
-                Buffers.ApplyVolume(scratch.AsSpan(0, frameBytes), volume);
+                Playback.PcmVolume.Apply(scratch.AsSpan(0, frameBytes), volume);
                 Marshal.Copy(scratch, 0, destination, frameBytes);
             }
 

@@ -147,4 +147,11 @@ internal static partial class SessionFileStore
 	{
 		return Path.Combine(rootPath, sessionFolder, fileName);
 	}
+	/// <summary>
+	/// Puts the finished temp file in the target's place in one step, replacing any older target.
+	/// </summary>
+	private static void 쨻(string tempPath, string targetPath)
+	{
+		File.Move(tempPath, targetPath, overwrite: true);
+	}
 }

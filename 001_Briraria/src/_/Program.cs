@@ -20,7 +20,7 @@ internal static class Program
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        return AppBuilder.Configure<쩃>()
+        return AppBuilder.Configure<Briraria.App>()
             .UsePlatformDetect()
             .With(new X11PlatformOptions
             {

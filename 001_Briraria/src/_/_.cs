@@ -372,7 +372,7 @@ namespace 쨼
             }
             if (suppress)
             {
-                쨼쩂.쨻(쨼쩂.쨼());
+                SeatGuard.SeatFaults.Note(SeatGuard.SeatFaults.SwitchBreach);
             }
             return suppress;
         }

@@ -19,7 +19,7 @@ namespace Briraria.Configuration {
 			try {
 				return SealCodec.Seal(plain, key, System.Text.Encoding.UTF8.GetBytes(Label), null);
 			} finally {
-				SecureMemory.Wipe(key);
+				Security.SecurePrimitives.Clear(key);
 			}
 		}
 
@@ -31,7 +31,7 @@ namespace Briraria.Configuration {
 			try {
 				return SealCodec.Open(sealedData, key, System.Text.Encoding.UTF8.GetBytes(Label));
 			} finally {
-				SecureMemory.Wipe(key);
+				Security.SecurePrimitives.Clear(key);
 			}
 		}
 

@@ -112,21 +112,21 @@ namespace Briraria.Configuration {
 					asm,
 					EmbedSeal.Label);
 			if(sealBytes != null) {
-				// EmbedKey.Fill writes these buffers; all are wiped afterwards along with the
+				// EmbeddedKeyMaterial.FillKeys writes these buffers; all are wiped afterwards along with the
 				// sealed bytes.
 				var key = new byte[32];
 				var info = new byte[16];
 				var salt = new byte[16];
 				try {
-					EmbedKey.Fill(key, info, salt);
+					Security.EmbeddedKeyMaterial.FillKeys(key, info, salt);
 					// Unseal also wipes key, info and salt, so these arrays are zero once it
 					// returns.
 					return Unseal(sealBytes, true, key, info, salt);
 				} finally {
-					SecureMemory.Wipe(key);
-					SecureMemory.Wipe(info);
-					SecureMemory.Wipe(salt);
-					SecureMemory.Wipe(sealBytes);
+					Security.SecurePrimitives.Clear(key);
+					Security.SecurePrimitives.Clear(info);
+					Security.SecurePrimitives.Clear(salt);
+					Security.SecurePrimitives.Clear(sealBytes);
 				}
 			}
 			if(EmbeddedOnly) throw new InvalidOperationException(StudentFault.EmbedSealMissing);
@@ -156,7 +156,7 @@ namespace Briraria.Configuration {
 				if(EmbedSeal.IsSealed(bytes)) {
 					byte[] plain;
 					try {
-						plain = EmbedSeal.Open(bytes, key ?? [], info ?? [], salt ?? []);
+						plain = EmbedSeal.Open(bytes, key ?? [], salt ?? [], info ?? []);
 					} catch(Exception x) when(x is System.Security.Cryptography.CryptographicException or NotSupportedException or ArgumentException) {
 						throw new InvalidOperationException(StudentFault.EmbedSealRejected);
 					}
@@ -165,7 +165,7 @@ namespace Briraria.Configuration {
 						// way.
 						return ExamServerConfig.Parse(plain.AsSpan());
 					} finally {
-						SecureMemory.Wipe(plain);
+						Security.SecurePrimitives.Clear(plain);
 					}
 				}
 				// Unsealed bytes are accepted only when sealRequired is false.
@@ -173,9 +173,9 @@ namespace Briraria.Configuration {
 				return ExamServerConfig.Parse(bytes.AsSpan());
 			} finally {
 				// Wipes the caller's arrays too, so they cannot be reused after this call.
-				SecureMemory.Wipe(key);
-				SecureMemory.Wipe(info);
-				SecureMemory.Wipe(salt);
+				Security.SecurePrimitives.Clear(key);
+				Security.SecurePrimitives.Clear(info);
+				Security.SecurePrimitives.Clear(salt);
 			}
 		}
 

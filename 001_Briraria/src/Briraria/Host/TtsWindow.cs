@@ -86,11 +86,11 @@ internal sealed class TtsWindow : Window
             Text = _speed.ToString(),
         };
         // These buttons get no Click handler. Speed changes from them come only through
-        // HoldRepeat, using the delta it passes.
+        // LongPressRepeater, using the delta it passes.
         var decrease = MakeButton(UiText.SpeedDown(), null);
         var increase = MakeButton(UiText.SpeedUp(), null);
-        HoldRepeat.Attach(decrease, d => Adjust(-d));
-        HoldRepeat.Attach(increase, d => Adjust(d));
+        Ui.Login.LongPressRepeater.Attach(decrease, d => Adjust(-d));
+        Ui.Login.LongPressRepeater.Attach(increase, d => Adjust(d));
 
         var speedRow = new StackPanel
         {
@@ -160,7 +160,7 @@ internal sealed class TtsWindow : Window
             | Briraria.Host.Contracts.ExamSessionControl.DetectDebugger;
         // Of these flags, only ExcludeFromCapture is acted on in this window.
         if (sessionControls.HasFlag(Briraria.Host.Contracts.ExamSessionControl.ExcludeFromCapture))
-            WindowCaptureGuard.Apply(this, true);
+            쨻.쩧.쨻(this, true);
 
         // This registration is paired with the unsubscribe in OnClosed.
         NowLivePlaybackApi.OnPlaybackStateChanged(SyncStatusText);

@@ -528,8 +528,8 @@ internal sealed class ExamWindowLockdown : IDisposable
 
         if (OperatingSystem.IsMacOS())
         {
-            쨼쩀.쨿();
-            쨼쩀.쩁();
+            SeatGuard.MacKiosk.ResetAuxiliary();
+            SeatGuard.MacKiosk.InvokeAuxiliaryAction();
             return;
         }
 
@@ -629,7 +629,7 @@ internal sealed class ExamWindowLockdown : IDisposable
 
         if (OperatingSystem.IsMacOS())
         {
-            return 쨼쩀.쨻();
+            return SeatGuard.MacKiosk.IsLocked();
         }
 
         if (OperatingSystem.IsLinux())
@@ -655,9 +655,9 @@ internal sealed class ExamWindowLockdown : IDisposable
 
         if (OperatingSystem.IsMacOS())
         {
-            return 쨼쩀.쨻()
+            return SeatGuard.MacKiosk.IsLocked()
                 ? null
-                : !쨼쩀.쨻(out _macPanelHandle, strict)
+                : !SeatGuard.MacKiosk.TryLock(out _macPanelHandle, strict)
                     ? StudentFault.MacAboveApps
                     : null;
         }
@@ -686,7 +686,7 @@ internal sealed class ExamWindowLockdown : IDisposable
             }
             else if (OperatingSystem.IsMacOS())
             {
-                쨼쩀.쨽();
+                SeatGuard.MacKiosk.BringToFront();
             }
             else if (OperatingSystem.IsLinux() &&
                 Interlocked.CompareExchange(ref _activationRunning, 1, 0) == 0)
@@ -711,7 +711,7 @@ internal sealed class ExamWindowLockdown : IDisposable
             }
             else if (OperatingSystem.IsMacOS())
             {
-                쨼쩀.쩀();
+                SeatGuard.MacKiosk.SuppressAuxiliary();
             }
             else if (OperatingSystem.IsLinux() &&
                 Interlocked.CompareExchange(ref _taskSwitcherRunning, 1, 0) == 0)
@@ -728,7 +728,7 @@ internal sealed class ExamWindowLockdown : IDisposable
     {
         if (OperatingSystem.IsMacOS() && _macPanelHandle != 0)
         {
-            쨼쩀.쨼(_macPanelHandle);
+            SeatGuard.MacKiosk.Unlock(_macPanelHandle);
             // Zeroed so the panel is released only once.
             _macPanelHandle = 0;
         }

@@ -125,7 +125,7 @@ internal static class LinuxDesktopGuard
 
     public static void RestoreWindow(nint handle)
     {
-        쨼쨾.쨻(handle);
+        Desktop.Platform.LinuxFocusProxy.Stabilize(handle);
     }
 
     public static void HideTaskSwitcher()

@@ -47,7 +47,7 @@ internal static class AudioDriverPolicy
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static IWavePlayer CreateMacOs(float volume)
-        => new MacOsNativeAudioPlayer { Volume = volume };
+        => new AudioQueuePlayer { Volume = volume };
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     private static string GetLinuxDriverName()

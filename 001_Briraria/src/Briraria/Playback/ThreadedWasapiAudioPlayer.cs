@@ -8,13 +8,13 @@ namespace Briraria.Playback;
 /// </summary>
 internal sealed class ThreadedWasapiAudioPlayer : IWavePlayer
 {
-    private readonly Func<WaveFormat, NativeMediaFoundationPlayer> playerFactory;
+    private readonly Func<WaveFormat, Linux.IAudioBackend> playerFactory;
     /// <summary>
     /// Starts open so the worker runs; Pause closes it and the worker waits there.
     /// </summary>
     private readonly ManualResetEventSlim gate = new(initialState: true);
     private IWaveProvider? source;
-    private NativeMediaFoundationPlayer? player;
+    private Linux.IAudioBackend? player;
     private WaveFormat? outputFormat;
     private Thread? worker;
     private volatile float volume = 1f;
@@ -26,7 +26,7 @@ internal sealed class ThreadedWasapiAudioPlayer : IWavePlayer
     private int disposed;
     private EventHandler<StoppedEventArgs>? playbackStopped;
 
-    internal ThreadedWasapiAudioPlayer(Func<WaveFormat, NativeMediaFoundationPlayer> playerFactory)
+    internal ThreadedWasapiAudioPlayer(Func<WaveFormat, Linux.IAudioBackend> playerFactory)
     {
         this.playerFactory = playerFactory;
     }

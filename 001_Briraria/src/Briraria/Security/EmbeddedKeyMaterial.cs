@@ -66,6 +66,37 @@ internal static partial class EmbeddedKeyMaterial
         TableDPlaceholder.CopyTo(buffer);
     }
 
+    /// <summary>
+    /// Slot 0 reads table A, slots 1 to 3 read tables B to D. Byte i of a slot combines the table's
+    /// byte i with its partner length bytes further on.
+    /// </summary>
+    private static byte[] ReadSlot(int slot, int length)
+    {
+        byte[] table = new byte[Math.Max(TableSizeA, TableSizeB)];
+        try
+        {
+            switch (slot)
+            {
+                case 0: FillTableA(table); break;
+                case 1: FillTableB(table); break;
+                case 2: FillTableC(table); break;
+                case 3: FillTableD(table); break;
+                default: throw new ArgumentOutOfRangeException(nameof(slot));
+            }
+
+            byte[] result = new byte[length];
+            for (int i = 0; i < length; i++)
+            {
+                result[i] = Combine(table[i], table[i + length]);
+            }
+            return result;
+        }
+        finally
+        {
+            CryptographicOperations.ZeroMemory(table);
+        }
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private static byte Combine(int first, int second)
     {

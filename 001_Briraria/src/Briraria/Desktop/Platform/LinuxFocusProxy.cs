@@ -136,7 +136,7 @@ internal static class LinuxFocusProxy
         {
             try
             {
-                var path = LinuxCommands.ResolveCommand("wmctrl");
+                var path = Lockdown.LinuxToolLocator.Find("wmctrl");
                 if (path is null)
                 {
                     return;

@@ -18,7 +18,7 @@ internal static class LoginSpeaker
     private readonly IWavePlayer _player;
     private readonly WaveFileReader _reader;
     private readonly MemoryStream _source;
-    private readonly ForcedMaximumVolumeProvider? _forced;
+    private readonly Playback.VolumeAwareWaveProvider16? _forced;
     private int _disposed;
 
     public NativeSession(byte[] data, float defaultVolume)
@@ -34,7 +34,7 @@ internal static class LoginSpeaker
         _forced = new(_reader, defaultVolume);
         output = _forced;
       }
-      _player = LoginAudioOutput.Create(
+      _player = Playback.AudioDriverPolicy.Create(
         _forced == null ? defaultVolume : 1f);
       _player.PlaybackStopped += Complete;
       _player.Init(output);
@@ -45,7 +45,7 @@ internal static class LoginSpeaker
       value = Math.Clamp(value, 0f, 1f);
       if (_forced != null)
       {
-        _forced.SetVolume(value);
+        _forced.Volume = value;
         return;
       }
       _player.Volume = value;
@@ -63,7 +63,7 @@ internal static class LoginSpeaker
 
       try
       {
-        _forced?.SetVolume(0f);
+        _forced?.Volume = 0f;
         _player.Stop();
       }
       catch (Exception)
