@@ -11,7 +11,7 @@ internal static class Program
     [STAThread]
     public static void Main(string[] args)
     {
-        쨼.쨼쩋.쨻();
+        Briraria.Bootstrap.EmbeddedAssemblies.Install();
         쩡.쨻();
         AppBuilder builder = BuildAvaloniaApp();
         Avalonia.ClassicDesktopStyleApplicationLifetimeExtensions

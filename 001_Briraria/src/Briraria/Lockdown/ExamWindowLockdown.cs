@@ -97,7 +97,7 @@ internal sealed class ExamWindowLockdown : IDisposable
 
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
-            쩐.쨼();
+            Briraria.Bootstrap.WindowShield.RestoreMinimized(IntPtr.Zero);
             쨼쩉.쨼();
             쨼쩆.쨻();
         };
@@ -124,7 +124,7 @@ internal sealed class ExamWindowLockdown : IDisposable
             return;
         }
 
-        쩐.쨼();
+        Briraria.Bootstrap.WindowShield.RestoreMinimized(IntPtr.Zero);
         Release();
 
         // A foreground thread keeps the process alive until the shutdown work has run, even if the
@@ -522,7 +522,7 @@ internal sealed class ExamWindowLockdown : IDisposable
     {
         if (OperatingSystem.IsWindows())
         {
-            쨼쩊.쨻(GetHandle());
+            Briraria.Bootstrap.WindowShield.RestoreMinimized(GetHandle());
             return;
         }
 
@@ -707,7 +707,7 @@ internal sealed class ExamWindowLockdown : IDisposable
         {
             if (OperatingSystem.IsWindows())
             {
-                쨼쩊.쨻();
+                Briraria.Bootstrap.WindowShield.MinimizeOthers();
             }
             else if (OperatingSystem.IsMacOS())
             {
