@@ -48,5 +48,6 @@ internal sealed partial class 쩚 : Window
         DockPanel.SetDock(_status, Dock.Top);
         DockPanel.SetDock(version, Dock.Bottom);
         Content = new DockPanel { Children = { _status, version, _content } };
+        Opened += OnOpened;
     }
 }
