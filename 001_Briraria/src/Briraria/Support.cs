@@ -53,5 +53,12 @@ internal static class Проверка
 
     internal static void Запомнить(Action проверка) => _последняя = проверка;
 
-    public static void Повторить() => _последняя?.Invoke();
+    /// <summary>
+    /// Posted, so the check runs after the overlay's retry has hidden it, and a fault that stays
+    /// shows the overlay again.
+    /// </summary>
+    public static void Повторить()
+    {
+        if (_последняя is { } проверка) Avalonia.Threading.Dispatcher.UIThread.Post(проверка);
+    }
 }

@@ -47,7 +47,8 @@ internal sealed partial class 쩚 : Window
 
         DockPanel.SetDock(_status, Dock.Top);
         DockPanel.SetDock(version, Dock.Bottom);
-        Content = new DockPanel { Children = { _status, version, _content } };
+        // A Grid, so that the security overlay can lie over the whole window.
+        Content = new Grid { Children = { new DockPanel { Children = { _status, version, _content } } } };
         Opened += OnOpened;
     }
 }

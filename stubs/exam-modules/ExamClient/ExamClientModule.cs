@@ -27,6 +27,7 @@ public sealed class ExamClientModule : ISessionModule
             {
                 new TextBlock { Text = "Exam", FontSize = 28 },
                 new TextBlock { Text = "Session: " + session },
+                new TextBox { Watermark = "Answer", Width = 400, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left },
                 finish,
             },
         });
