@@ -171,7 +171,7 @@ namespace Briraria
             var pod = new PodBuilder();
 
             int objectStart = pod.BeginPod(15u);
-            pod.WriteUInt32(262146u);
+            pod.WriteUInt32(262147u);
             pod.WriteUInt32(3u);
             pod.AddId(1u, 1u);
             pod.AddId(2u, 1u);
