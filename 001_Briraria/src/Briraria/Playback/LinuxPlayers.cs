@@ -59,10 +59,12 @@ namespace Briraria.Playback.Media
 {
     /// <summary>
     /// A PCM sink that pipes 16-bit samples into ffplay, which plays them on the desktop's sound server.
+    /// ffplay is told not to probe, so it opens the output on the first samples.
     /// </summary>
     internal sealed class FFmpegPcmPlayer : IAudioBackend
     {
         private readonly Process process;
+        private bool started;
 
         public FFmpegPcmPlayer(WaveFormat format)
         {
@@ -75,7 +77,7 @@ namespace Briraria.Playback.Media
                 UseShellExecute = false,
                 CreateNoWindow = true,
             };
-            foreach (var argument in new[] { "-nodisp", "-autoexit", "-loglevel", "error", "-f", "s16le", "-ar", format.SampleRate.ToString(), "-ac", format.Channels.ToString(), "-i", "pipe:0" })
+            foreach (var argument in new[] { "-nodisp", "-autoexit", "-loglevel", "error", "-probesize", "32", "-analyzeduration", "0", "-f", "s16le", "-ar", format.SampleRate.ToString(), "-ac", format.Channels.ToString(), "-i", "pipe:0" })
                 start.ArgumentList.Add(argument);
             process = Process.Start(start) ?? throw new InvalidOperationException(BrirariaStrings.AudioDriverNoOutput);
             process.OutputDataReceived += (_, _) => { };
@@ -86,10 +88,18 @@ namespace Briraria.Playback.Media
 
         public static bool IsInstalled() => LinuxToolLocator.Find("ffplay") is not null;
 
+        /// <summary>
+        /// As with the sign-in sound's external players, ffplay still running 400 ms after its
+        /// first samples counts as started; an earlier exit means it could not open the output.
+        /// </summary>
         public void Write(byte[] data, int count)
         {
             if (count <= 0) return;
             process.StandardInput.BaseStream.Write(data, 0, count);
+            if (started) return;
+            process.StandardInput.BaseStream.Flush();
+            if (process.WaitForExit(400)) throw new InvalidOperationException(BrirariaStrings.AudioDriverNoOutput);
+            started = true;
         }
 
         /// <summary>Ends the input and waits for ffplay to play out what it holds.</summary>
