@@ -465,9 +465,9 @@ internal static class SessionNotices
     /// apps. Each list is deduplicated and set off by blank lines, and all lines are joined with
     /// Environment.NewLine.
     /// </summary>
-    public static NoticeContent FromSnapshot()
+    public static NoticeContent FromSnapshot(SessionMonitor.Snapshot? captured = null)
     {
-        SessionMonitor.Snapshot snapshot = SessionMonitor.Capture();
+        SessionMonitor.Snapshot snapshot = captured ?? SessionMonitor.Capture();
         var reasons = new List<string>
         {
             Strings.ExamBlockingNoticePrefix(),
