@@ -102,6 +102,11 @@ public class SessionFileStoreTests : IDisposable
         Assert.Equal(new byte[] { 7 }, await SessionFileStore.ReadAsync(root, "exam-9", "answers.bin", default));
         Assert.True(File.Exists(Path.Combine(root, "exam-9", "answers.bin")));
         Assert.False(File.Exists(Path.Combine(root, SessionFileStore.SanitizeSessionId(""), "answers.bin")));
+
+        // A delete also removes a copy left in a fallback folder.
+        await SessionFileStore.WriteAsync(root, "", "other.bin", [8], default);
+        SessionFileStore.Delete(root, "exam-9", "other.bin");
+        Assert.Null(await SessionFileStore.ReadAsync(root, "exam-9", "other.bin", default));
     }
 }
 
