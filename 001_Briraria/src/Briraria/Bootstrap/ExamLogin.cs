@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Briraria.Configuration;
 using Briraria.Host.Contracts;
@@ -40,8 +39,10 @@ namespace Briraria.Bootstrap
             {
                 // Over https the server's certificate must carry the pinned SHA-256.
                 ServerCertificateCustomValidationCallback = (_, certificate, _, _) =>
-                    !(pinMismatch = certificate is null
-                        || !string.Equals(Convert.ToHexString(SHA256.HashData(certificate.RawData)), connection.CertSha256, StringComparison.OrdinalIgnoreCase)),
+                {
+                    pinMismatch = !ServerCertificatePin.Matches(certificate, connection.CertSha256);
+                    return !pinMismatch;
+                },
             };
             using var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(30) };
             HttpResponseMessage response;

@@ -1,3 +1,4 @@
+using System.Security.Cryptography.X509Certificates;
 using Briraria.Host.Contracts;
 
 namespace Briraria.Configuration {
@@ -12,6 +13,11 @@ namespace Briraria.Configuration {
 			if(pin.Length != 64) return PinDefect.Length;
 			return pin.All(Uri.IsHexDigit) ? PinDefect.None : PinDefect.NotHex;
 		}
+
+		/// <summary>Whether the server's certificate is the one whose SHA-256 the pin names.</summary>
+		internal static bool Matches(X509Certificate2? certificate, string pin) =>
+			certificate is not null
+			&& string.Equals(Security.SecurePrimitives.Sha256(certificate.RawData), pin.Trim(), StringComparison.OrdinalIgnoreCase);
 	}
 
 	internal static class EmbeddedText {
