@@ -7,12 +7,15 @@ namespace 쨻
 {
     /// <summary>
     /// Start-up: Xlib is used from several threads (key grab, focus proxy, selection shield), so it
-    /// is put in thread-safe mode before the first connection opens.
+    /// is put in thread-safe mode before the first connection opens. On macOS the program's imports
+    /// from the CoreAudio and AudioToolbox frameworks are pointed at the frameworks' own paths.
     /// </summary>
     internal static class 쩡
     {
         public static void 쨻()
         {
+            if (OperatingSystem.IsMacOS())
+                NativeLibrary.SetDllImportResolver(typeof(쩡).Assembly, ResolveFramework);
             if (!OperatingSystem.IsLinux()) return;
             try
             {
@@ -23,6 +26,15 @@ namespace 쨻
                 // No Xlib on this machine: nothing to prepare.
             }
         }
+
+        /// <summary>
+        /// macOS finds a system framework only by its full path; any other name, or a framework
+        /// that does not load, is left to the default search.
+        /// </summary>
+        private static nint ResolveFramework(string name, System.Reflection.Assembly assembly, DllImportSearchPath? searchPath) =>
+            name is "CoreAudio" or "AudioToolbox" && NativeLibrary.TryLoad($"/System/Library/Frameworks/{name}.framework/{name}", out var handle)
+                ? handle
+                : 0;
 
         [DllImport("libX11.so.6")]
         private static extern int XInitThreads();
