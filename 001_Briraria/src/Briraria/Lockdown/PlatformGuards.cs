@@ -108,13 +108,27 @@ namespace 쨻
 namespace 쨼
 {
     /// <summary>
-    /// Windows: keeps the exam window in the foreground while on, and brings it back once on request.
+    /// Windows: keeps the exam window in the foreground while on, bringing it back every 100 ms,
+    /// and brings it back once on request.
     /// </summary>
     internal static class 쨼쩈
     {
         private static volatile bool s_on;
+        private static Timer? s_timer;
 
-        public static void 쨻(bool on) => s_on = on;
+        public static void 쨻(bool on)
+        {
+            s_on = on;
+            if (!on)
+            {
+                s_timer?.Dispose();
+                s_timer = null;
+            }
+            else if (OperatingSystem.IsWindows())
+            {
+                s_timer ??= new Timer(_ => 쨻(), null, 0, 100);
+            }
+        }
 
         public static void 쨻()
         {
