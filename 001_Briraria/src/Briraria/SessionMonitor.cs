@@ -27,8 +27,10 @@ internal static class SessionMonitor
         var active = new List<WindowInfo>();
         var background = new List<WindowInfo>();
         var own = Environment.ProcessId;
-        var focused = OperatingSystem.IsLinux() ? ActiveLinuxWindow() : null;
-        foreach (var (pid, id, title) in OperatingSystem.IsLinux() ? LinuxWindows() : ProcessWindows())
+        var focused = OperatingSystem.IsLinux() ? ActiveWindow("xdotool", "getactivewindow")
+            : OperatingSystem.IsMacOS() ? ActiveWindow("osascript", MacFrontmostScript)
+            : null;
+        foreach (var (pid, id, title) in OperatingSystem.IsLinux() ? LinuxWindows() : OperatingSystem.IsMacOS() ? MacApps() : ProcessWindows())
         {
             if (pid == own || string.IsNullOrWhiteSpace(title)) continue;
             // The title is quoted after the program's name, so the notice can show the title alone.
@@ -41,7 +43,7 @@ internal static class SessionMonitor
     }
 
     /// <summary>
-    /// Windows of other processes on Windows and macOS, as the process list names them.
+    /// Windows of other processes on Windows, as the process list names them.
     /// </summary>
     private static IEnumerable<(int Pid, string? Id, string Title)> ProcessWindows()
     {
@@ -74,9 +76,32 @@ internal static class SessionMonitor
         }
     }
 
-    private static string? ActiveLinuxWindow()
+    /// <summary>
+    /// System Events' visible application processes on macOS, one "pid, tab, name" line each; the
+    /// pid stands for the window id, and the name for the title.
+    /// </summary>
+    private static IEnumerable<(int Pid, string? Id, string Title)> MacApps()
     {
-        foreach (var line in Run("xdotool", "getactivewindow"))
+        foreach (var line in Run("osascript", MacVisibleScript))
+        {
+            var parts = line.Split('\t', 2);
+            if (parts.Length < 2 || !int.TryParse(parts[0], NumberStyles.Integer, CultureInfo.InvariantCulture, out var pid)) continue;
+            yield return (pid, pid.ToString(CultureInfo.InvariantCulture), parts[1]);
+        }
+    }
+
+    private const string MacVisibleScript =
+        """-e "tell application \"System Events\"" -e "set appLines to {}" -e "repeat with p in (processes whose visible is true)" -e "set end of appLines to ((unix id of p) as text) & tab & (name of p)" -e "end repeat" -e "end tell" -e "set text item delimiters to linefeed" -e "appLines as text" """;
+
+    private const string MacFrontmostScript =
+        """-e "tell application \"System Events\" to get unix id of first process whose frontmost is true" """;
+
+    /// <summary>
+    /// The focused window's id from xdotool on Linux, or the frontmost process's id on macOS.
+    /// </summary>
+    private static string? ActiveWindow(string tool, string arguments)
+    {
+        foreach (var line in Run(tool, arguments))
         {
             if (long.TryParse(line.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var id))
                 return id.ToString(CultureInfo.InvariantCulture);
@@ -92,7 +117,8 @@ internal static class SessionMonitor
     private static List<string> Run(string tool, string arguments)
     {
         var lines = new List<string>();
-        var path = Lockdown.LinuxToolLocator.Find(tool);
+        // macOS ships osascript in /usr/bin.
+        var path = OperatingSystem.IsMacOS() ? "/usr/bin/" + tool : Lockdown.LinuxToolLocator.Find(tool);
         if (path is null) return lines;
         try
         {
