@@ -133,7 +133,9 @@ namespace 쨼
         public static void 쨻()
         {
             if (!s_on || !OperatingSystem.IsWindows()) return;
-            var own = Process.GetCurrentProcess().MainWindowHandle;
+            // Runs every 100 ms while on, so the process object is let go each time.
+            using var process = Process.GetCurrentProcess();
+            var own = process.MainWindowHandle;
             if (own != 0 && GetForegroundWindow() != own) SetForegroundWindow(own);
         }
 
