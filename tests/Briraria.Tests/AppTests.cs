@@ -93,6 +93,9 @@ public class SessionFileStoreTests : IDisposable
         SessionFileStore.Delete(root, "s1", "answers.bin");
         Assert.Null(await SessionFileStore.ReadAsync(root, "s1", "answers.bin", default));
         Assert.Equal("a_b", SessionFileStore.SanitizeSessionId(" a/b "));
+
+        await SessionFileStore.WriteAsync(root, "..", "answers.bin", [4], default);
+        Assert.True(File.Exists(Path.Combine(root, "__", "answers.bin")));
     }
 
     [Fact]

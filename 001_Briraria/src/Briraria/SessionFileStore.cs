@@ -15,7 +15,9 @@ internal static partial class SessionFileStore
 		// A blank id maps to the same folder as the first SessionFolders entry.
 		if (trimmed.Length == 0) return a.eo.쨼쩨();
 		char[] invalidChars = Path.GetInvalidFileNameChars();
-		// Each invalid file-name character becomes '_', so "a/b" becomes "a_b".
+		// Each invalid file-name character becomes '_', so "a/b" becomes "a_b". The dots of "." and
+		// ".." become '_' too, so the id always names a folder inside the root.
+		if (trimmed is "." or "..") return trimmed.Replace('.', '_');
 		return new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(trimmed, c => invalidChars.Contains(c) ? '_' : c)));
 	}
 	public static async Task WriteAsync(string rootPath, string sessionId, string fileName, byte[] data, CancellationToken cancellationToken)
