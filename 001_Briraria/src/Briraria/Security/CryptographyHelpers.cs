@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -74,7 +75,8 @@ public static class CryptographyHelpers
         foreach (var timestamp in GetTimestampCandidates())
         {
             var prefix = string.Concat(string.Concat(parts.Select(p => p.Trim())), timestamp);
-            if (string.Equals(normalizedSignature, Normalize(Compute(prefix, secret)), StringComparison.Ordinal))
+            // Compared in constant time, so the time taken does not tell how much of a guess matched.
+            if (CryptographicOperations.FixedTimeEquals(MemoryMarshal.AsBytes(normalizedSignature.AsSpan()), MemoryMarshal.AsBytes(Normalize(Compute(prefix, secret)).AsSpan())))
             {
                 return true;
             }
