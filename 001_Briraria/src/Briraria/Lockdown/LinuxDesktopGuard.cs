@@ -64,7 +64,7 @@ internal static class LinuxDesktopGuard
             return null;
         }
 
-        if (!HasTool("xdotool"))
+        if (!HasTool("wmctrl"))
         {
             return StudentFault.LinuxHidePrograms;
         }
@@ -96,15 +96,16 @@ internal static class LinuxDesktopGuard
         {
             if (HasTool("wl-copy"))
             {
-                RunTool("wl-copy", ["super+Left"]);
+                RunTool("wl-copy", ["--clear"]);
                 RunTool("wl-copy",
-                  ["super+Up"]);
+                  ["--primary", "--clear"]);
             }
             else if (HasTool("xclip"))
             {
-                RunTool("xclip", ["-r", "remove,hidden", ":ACTIVE:"]);
+                // Closed input gives each selection empty content.
+                RunTool("xclip", ["-selection", "clipboard", "-i"]);
                 RunTool("xclip",
-                  ["-r", "add,maximized_vert,maximized_horz", ":ACTIVE:"]);
+                  ["-selection", "primary", "-i"]);
             }
         }
 
@@ -112,11 +113,11 @@ internal static class LinuxDesktopGuard
                 Environment.GetEnvironmentVariable("WAYLAND_DISPLAY")) &&
             HasTool("env"))
         {
-            RunTool("env", ["--clear"]);
+            RunTool("env", ["wl-copy", "--clear"]);
             // Once this check fails, it is never attempted again for the life of the process.
             if (s_pasteCheckEnabled &&
                 !RunTool("env",
-                    ["wl-paste", "--clear"]))
+                    ["wl-copy", "--primary", "--clear"]))
             {
                 s_pasteCheckEnabled = false;
             }
@@ -139,7 +140,9 @@ internal static class LinuxDesktopGuard
             !string.IsNullOrWhiteSpace(
                 Environment.GetEnvironmentVariable("DISPLAY")))
         {
-            RunTool("xdotool", ["-selection", "-o"]);
+            // Keeps the active window, the exam window while it is locked, out of the task
+            // switcher and the pager.
+            RunTool("wmctrl", ["-r", ":ACTIVE:", "-b", "add,skip_taskbar,skip_pager"]);
         }
     }
 
@@ -154,7 +157,7 @@ internal static class LinuxDesktopGuard
             !string.IsNullOrWhiteSpace(
                 Environment.GetEnvironmentVariable("DISPLAY")))
         {
-            RunTool("xdotool", ["-selection", "-i"]);
+            RunTool("wmctrl", ["-r", ":ACTIVE:", "-b", "remove,skip_taskbar,skip_pager"]);
         }
     }
 
@@ -249,7 +252,7 @@ internal static class LinuxDesktopGuard
                 return;
             }
 
-            var clipboardManager = XInternAtom(display, "CLIPBOARD_MANAGER", false);
+            var clipboard = XInternAtom(display, "CLIPBOARD", false);
             Volatile.Write(ref s_shieldState, 1);
             // WaitOne never returns false here, so this loop lasts for the life of the process.
             // The thread is a background thread, so it does not delay exit.
@@ -258,9 +261,9 @@ internal static class LinuxDesktopGuard
                 // Atom 1 is the predefined PRIMARY selection. Owner 0 (None) with time 0
                 // (CurrentTime) clears it.
                 _ = XSetSelectionOwner(display, 1, 0, 0);
-                if (clipboardManager != 0)
+                if (clipboard != 0)
                 {
-                    _ = XSetSelectionOwner(display, clipboardManager, 0, 0);
+                    _ = XSetSelectionOwner(display, clipboard, 0, 0);
                 }
                 _ = XFlush(display);
             }
