@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.VisualTree;
 using Briraria.Host.Contracts;
 using Briraria.Lockdown;
 using Briraria.Shell.Host;
@@ -40,6 +41,22 @@ public class LockTests
             Assert.Equal(WindowState.Maximized, window.WindowState);
             Assert.False(window.Topmost);
             lockdown.Dispose();
+            window.Close();
+        }, CancellationToken.None);
+    }
+
+    [Fact]
+    public async Task The_overlay_offers_a_retry_for_a_fault_and_a_close_for_a_link()
+    {
+        await HeadlessApp.Session.Dispatch(() =>
+        {
+            var window = new Window { Content = new Grid() };
+            window.Show();
+            string?[] Buttons() => window.GetVisualDescendants().OfType<Button>().Where(b => b.IsVisible).Select(b => b.Content as string).ToArray();
+            БезопасностьИсполнения.Текст(window, "fault");
+            Assert.Equal([Перевод.ПовториПопытку], Buttons());
+            БезопасностьИсполнения.Ссылка(window, "link");
+            Assert.Equal([Перевод.Ок], Buttons());
             window.Close();
         }, CancellationToken.None);
     }

@@ -50,6 +50,6 @@ internal static class Перевод
 {
     internal static string Ок => "OK";
     internal static string ПовториПопытку => "Try again";
-    internal static string ПроцессНеНайден() => "The exam cannot go on on this computer.";
-    internal static string ФлажокБезопасен() => "A seat check needs attention.";
+    internal static string ПроцессНеНайден() => "A seat check needs attention.";
+    internal static string ФлажокБезопасен() => "The exam cannot go on on this computer.";
 }
