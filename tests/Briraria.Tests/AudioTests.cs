@@ -119,6 +119,16 @@ public class AudioTests
             var expected = data.Chunk(1003).SelectMany(chunk => chunk[..(chunk.Length - chunk.Length % 4)]).ToArray();
             PcmVolume.Apply(expected, 0.25f);
             Assert.Equal(expected, File.ReadAllBytes(output));
+
+            // Once it has ended, the player plays a new source again.
+            stopped.Reset();
+            player.Init(new RaggedSource(new WaveFormat(8000, 16, 2), Samples(frames), chunk: 1003));
+            player.Play();
+            Assert.True(stopped.Wait(5000));
+            Assert.Equal(expected, File.ReadAllBytes(output));
+
+            Assert.Equal(["--defaults", "--multimedia", "--low-latency", "--rate", "8000", "--channels", "2", "--format", "s16le"],
+                WasapiSoundLevelPlayer.CreateProcessStartInfo(helper, new WaveFormat(8000, 16, 2)).ArgumentList);
         }
         finally
         {

@@ -56,6 +56,8 @@ internal sealed class AudioQueuePlayer : IWavePlayer
 			}
 			if (_source == null || _format == null) throw new InvalidOperationException(a.eo.쨽쨻());
 			if (_queue != nint.Zero) return;
+			// A Play after Stop starts over, so the flags the last Shutdown set are cleared.
+			_disposing = _stopped = _activeBuffers = 0;
 			// The buffer field offsets used below (8, 16) assume a 64-bit little-endian layout.
 			if (nint.Size != 8 || !BitConverter.IsLittleEndian) throw new PlatformNotSupportedException();
 			AudioStreamBasicDescription description = CreateDescription(_format);
@@ -107,6 +109,8 @@ internal sealed class AudioQueuePlayer : IWavePlayer
 	}
 	private void Shutdown()
     {
+		nint queue;
+		GCHandle selfHandle;
 		lock (_sync)
 		{
 			// Stop and Dispose both land here. Any call after the first only resets the state.
@@ -117,17 +121,21 @@ internal sealed class AudioQueuePlayer : IWavePlayer
 			}
 			// Set first, so any callback that runs afterwards returns without refilling.
 			Interlocked.Exchange(ref _disposing, 1);
-			nint queue = _queue;
+			queue = _queue;
 			_queue = nint.Zero;
-			if (queue != nint.Zero)
-			{
-				AudioQueueStop(queue, 1);
-				AudioQueueDispose(queue, 1);
-			}
+			selfHandle = _selfHandle;
+			_selfHandle = default;
 			_buffers.Clear();
-			if (_selfHandle.IsAllocated) _selfHandle.Free();
 			_state = (int)PlaybackState.Stopped;
 		}
+		// Stopped outside the lock: a synchronous stop waits for a running callback, which may be
+		// waiting on the lock itself. The handle is freed only once no callback can run.
+		if (queue != nint.Zero)
+		{
+			AudioQueueStop(queue, 1);
+			AudioQueueDispose(queue, 1);
+		}
+		if (selfHandle.IsAllocated) selfHandle.Free();
 	}
 	private static void OutputCallback(nint userData, nint queue, nint buffer)
     {

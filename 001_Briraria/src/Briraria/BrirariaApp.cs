@@ -26,7 +26,7 @@ namespace Briraria;
 internal static class CoreAudioNative
 {
     private const uint SystemObject = 1;
-    private const uint DefaultOutputDevice = 1685026164;
+    private const uint DefaultOutputDevice = 1682929012;
     private const uint ScopeGlobal = 1735159650;
     private const uint ScopeOutput = 1869968496;
     private const uint VirtualMainVolume = 1986885219;
@@ -653,11 +653,15 @@ internal sealed class WasapiSoundLevelPlayer : IWavePlayer
             throw new InvalidOperationException("IWavePlayer.Init is not called yet");
         }
 
-        // One writer thread per instance; another Play while playing is ignored.
-        if (_writerThread is not null)
+        // One writer thread per instance; another Play while playing is ignored. Once it has
+        // ended, after Stop or at the end of the source, Play starts over.
+        if (_writerThread is { IsAlive: true })
         {
             return;
         }
+
+        Interlocked.Exchange(ref _stopRequested, 0);
+        _process?.Dispose();
 
         var process = Process.Start(CreateProcessStartInfo(
             ResolveWasapiPlayerExecutable() ?? throw new InvalidOperationException("WASAPI player executable could not be found."),
@@ -766,14 +770,16 @@ internal sealed class WasapiSoundLevelPlayer : IWavePlayer
             startInfo.ArgumentList.Add("player");
         }
 
-        startInfo.ArgumentList.Add("--rate");
         startInfo.ArgumentList.Add("--defaults");
         startInfo.ArgumentList.Add("--multimedia");
         startInfo.ArgumentList.Add("--low-latency");
+        startInfo.ArgumentList.Add("--rate");
         startInfo.ArgumentList.Add(format.SampleRate.ToString(CultureInfo.InvariantCulture));
         startInfo.ArgumentList.Add("--channels");
         startInfo.ArgumentList.Add(format.Channels.ToString(CultureInfo.InvariantCulture));
+        // Init converts every source to 16-bit PCM, little-endian like the samples it writes.
         startInfo.ArgumentList.Add("--format");
+        startInfo.ArgumentList.Add("s16le");
 
         return startInfo;
     }

@@ -260,6 +260,8 @@ namespace Briraria
                 throw new PlatformNotSupportedException();
             }
 
+            // A Play after Stop builds a new stream, so the flags the last Shutdown set are cleared.
+            shutdownStarted = callbacksDisabled = draining = 0;
             EnsureLibraryInitialized();
             selfHandle = GCHandle.Alloc(this);
 
@@ -269,8 +271,10 @@ namespace Briraria
 
             threadLoop = ThreadLoopNew(Strings.ThreadLoopName(), IntPtr.Zero);
 
+            // Each failure below tears down what was built so far before it throws.
             if (threadLoop == IntPtr.Zero)
             {
+                Stop();
                 throw new InvalidOperationException(Strings.ThreadLoopCreateFailed());
             }
 
@@ -286,6 +290,7 @@ namespace Briraria
 
             if (stream == IntPtr.Zero)
             {
+                Stop();
                 throw new InvalidOperationException(Strings.StreamCreateFailed());
             }
 
@@ -307,6 +312,7 @@ namespace Briraria
 
             if (connected < 0)
             {
+                Stop();
                 throw new InvalidOperationException(Strings.StreamConnectFailed() + connected.ToString() + Strings.ErrorSuffix());
             }
 
@@ -323,6 +329,7 @@ namespace Briraria
 
             if (ThreadLoopStart(threadLoop) < 0)
             {
+                Stop();
                 throw new InvalidOperationException(Strings.ThreadLoopStartFailed());
             }
 

@@ -22,7 +22,7 @@ internal static class AudioDriverPolicy
 
     internal static string GetDriverName()
     {
-        if (OperatingSystem.IsWindows()) return BrirariaStrings.AudioDriverWasapi;
+        if (OperatingSystem.IsWindows()) return BrirariaStrings.AudioDriverWaveOut;
         if (OperatingSystem.IsMacOS()) return BrirariaStrings.AudioDriverCoreAudio;
         if (OperatingSystem.IsLinux()) return GetLinuxDriverName();
         return BrirariaStrings.AudioDriverUnknown;

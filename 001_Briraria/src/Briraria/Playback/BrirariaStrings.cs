@@ -5,7 +5,7 @@ namespace Briraria.Playback;
 /// </summary>
 internal static class BrirariaStrings
 {
-    internal const string AudioDriverWasapi = "WASAPI";
+    internal const string AudioDriverWaveOut = "waveOut";
     internal const string AudioDriverCoreAudio = "CoreAudio";
     internal const string AudioDriverUnknown = "unknown";
     internal const string AudioDriverNoOutput = "No audio output device was found.";

@@ -326,7 +326,7 @@ internal static class LoginSpeaker
     try
     {
       temp = Path.Combine(
-        Path.GetTempPath(), "briraria-login-" + Guid.NewGuid().ToString("N") + ".mp3");
+        Path.GetTempPath(), "briraria-login-" + Guid.NewGuid().ToString("N") + ".wav");
       // Once Supervise takes the file, Stop deletes it.
       File.WriteAllBytes(temp, data);
       process = Process.Start(new ProcessStartInfo
@@ -362,12 +362,18 @@ internal static class LoginSpeaker
 
   /// <summary>
   /// Publishes the process so Stop can end it. A player still running after 400 ms counts as
-  /// started. An earlier exit counts as failure and clears the state.
+  /// started. An earlier exit counts as failure and clears the state; only the exit of a started
+  /// player completes the playback.
   /// </summary>
   private static bool Supervise(Process process, string? tempFile)
   {
+    TaskCompletionSource<bool> started = new();
     void Surrendered(object? _, EventArgs __)
     {
+      if (!started.Task.Result)
+      {
+        return;
+      }
       bool native;
       lock (Sync)
       {
@@ -389,7 +395,8 @@ internal static class LoginSpeaker
       _synthesis = process;
       _tempFile = tempFile;
     }
-    if (!process.WaitForExit(400))
+    started.SetResult(!process.WaitForExit(400));
+    if (started.Task.Result)
     {
       return true;
     }
