@@ -51,6 +51,7 @@ internal sealed class ExamWindowLockdown : IDisposable
     /// </summary>
     private const int SizeTolerance = 48;
     private int _boundsCheckQueued;
+    private IDisposable? _boundsCheckTimer;
     private Avalonia.PixelRect _pendingScreenArea;
     private Avalonia.PixelRect _pendingWindowRect;
     private long _pendingSinceTicks;
@@ -177,6 +178,10 @@ internal sealed class ExamWindowLockdown : IDisposable
     {
         _window.Screens.Changed -= this.OnScreensChanged;
         _window.PropertyChanged -= this.OnPropertyChanged;
+        _window.RemoveHandler(InputElement.KeyDownEvent, this.OnKeyDown);
+        _window.Closing -= this.OnClosing;
+        _activationTimer.Tick -= this.OnActivationTick;
+        _taskSwitcherTimer.Tick -= OnTaskSwitcherTick;
         Release();
         // While the close state is 1, the shutdown worker makes this call instead.
         if (Volatile.Read(in _closeState) != 1)
@@ -371,8 +376,8 @@ internal sealed class ExamWindowLockdown : IDisposable
             return;
         }
 
-        // The first time a mismatch is seen, or when either rectangle changes, only record it and
-        // restart the clock.
+        // The first time a mismatch is seen, or when either rectangle changes, only record it,
+        // restart the clock and check again once the 700 ms are up.
         if (!(_mismatchPending &&
               _pendingScreenArea.Equals(screenArea) &&
               _pendingWindowRect.Equals(windowRect)))
@@ -382,12 +387,14 @@ internal sealed class ExamWindowLockdown : IDisposable
             _pendingScreenArea = screenArea;
             _pendingWindowRect = windowRect;
             _pendingSinceTicks = now;
+            QueueBoundsCheck(700);
             return;
         }
 
         // A mismatch must persist unchanged for 700 ms before it is corrected.
         if (now - _pendingSinceTicks < 700)
         {
+            QueueBoundsCheck(700 - (now - _pendingSinceTicks));
             return;
         }
 
@@ -395,12 +402,22 @@ internal sealed class ExamWindowLockdown : IDisposable
         // a window manager that refuses the size is not forced in a tight loop.
         if (_correctionApplied && now - _pendingSinceTicks < 5000)
         {
+            QueueBoundsCheck(5000 - (now - _pendingSinceTicks));
             return;
         }
 
         _correctionApplied = true;
         _pendingSinceTicks = now;
         this.ForceBounds(screenArea, scaling, state);
+        // Checks the result, so a size the window manager refused is seen and tried again.
+        QueueBoundsCheck(700);
+    }
+
+    private void QueueBoundsCheck(long delayMilliseconds)
+    {
+        // One delayed check waits at a time; a newer one replaces it.
+        _boundsCheckTimer?.Dispose();
+        _boundsCheckTimer = DispatcherTimer.RunOnce(QueueBoundsCheck, TimeSpan.FromMilliseconds(delayMilliseconds));
     }
 
     private bool TryGetWindowRect(
