@@ -67,6 +67,8 @@ internal static class NetworkEvidenceCollector
 
     private static Task<string>? _probe;
 
+    private static string? _probeResult;
+
     private static string? BuildFault(string? adapter)
     {
         // A blank adapter name is replaced by fallback text so the fault always names something.
@@ -174,9 +176,15 @@ internal static class NetworkEvidenceCollector
     {
         adapter = string.Empty;
         var probe = Volatile.Read(ref _probe);
-        // Only the previous probe's result is used, so a tunnel seen by a new probe is reported
-        // one scan later, and the very first scan never hits here.
-        var result = probe is { IsCompletedSuccessfully: true } ? probe.Result : null;
+        // Only the last finished probe's result is used, so a tunnel seen by a new probe is
+        // reported one scan later, and the very first scan never hits here. While a probe runs,
+        // the result before it stands.
+        if (probe is { IsCompletedSuccessfully: true })
+        {
+            Volatile.Write(ref _probeResult, probe.Result);
+        }
+
+        var result = Volatile.Read(ref _probeResult);
         if (probe == null || probe.IsCompleted)
         {
             var next = Task.Run(ProbeInterfaces);
