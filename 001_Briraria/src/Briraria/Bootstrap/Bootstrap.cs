@@ -310,22 +310,25 @@ namespace Briraria.Bootstrap
             CancellationToken token;
             lock (this.gate)
             {
+                ObjectDisposedException.ThrowIf(this.disposed, this);
                 Assembly assembly = ModuleLoader.Load(moduleAssemblyBytes, out ModuleLoadContext loaded);
                 // The caller's array is zeroed here, even if Create then throws. If Create throws,
-                // the new context is never stored and the current module keeps running.
+                // the new context is unloaded and the current module keeps running.
                 CryptographicOperations.ZeroMemory(moduleAssemblyBytes);
-                module = ModuleLoader.Create<Briraria.Host.Contracts.ILoginModule>(assembly, "exam-login");
+                try { module = ModuleLoader.Create<Briraria.Host.Contracts.ILoginModule>(assembly, "exam-login"); }
+                catch (Exception) { Unload(loaded); throw; }
                 previousContext = this.context;
                 previousLifetime = this.lifetime;
                 this.context = loaded;
                 this.lifetime = new CancellationTokenSource();
+                // Taken here, so a start or Dispose that follows cannot hand this run its token.
+                token = this.lifetime.Token;
             }
             // Cancel and unload the old module outside the lock, because Unload blocks on full
             // garbage collections.
             previousLifetime?.Cancel();
             previousLifetime?.Dispose();
             Unload(previousContext);
-            token = this.lifetime.Token;
             // This is fire-and-forget. RunLoginAsync catches its own failures and shows them.
             _ = this.RunLoginAsync(module, bootstrapOpaque, token);
         }
@@ -340,18 +343,20 @@ namespace Briraria.Bootstrap
             CancellationToken token;
             lock (this.gate)
             {
+                ObjectDisposedException.ThrowIf(this.disposed, this);
                 Assembly assembly = ModuleLoader.Load(moduleAssemblyBytes, out ModuleLoadContext loaded);
                 CryptographicOperations.ZeroMemory(moduleAssemblyBytes);
-                module = ModuleLoader.Create<Briraria.Host.Contracts.ISessionModule>(assembly, "exam-client");
+                try { module = ModuleLoader.Create<Briraria.Host.Contracts.ISessionModule>(assembly, "exam-client"); }
+                catch (Exception) { Unload(loaded); throw; }
                 previousContext = this.context;
                 previousLifetime = this.lifetime;
                 this.context = loaded;
                 this.lifetime = new CancellationTokenSource();
+                token = this.lifetime.Token;
             }
             previousLifetime?.Cancel();
             previousLifetime?.Dispose();
             Unload(previousContext);
-            token = this.lifetime.Token;
             _ = this.RunSessionAsync(module, sessionOpaque, token);
         }
 
@@ -403,9 +408,12 @@ namespace Briraria.Bootstrap
 
         public void Dispose()
         {
-            if (this.disposed)
-                return;
-            this.disposed = true;
+            lock (this.gate)
+            {
+                if (this.disposed)
+                    return;
+                this.disposed = true;
+            }
             // After Dispose, both Start methods throw ObjectDisposedException.
             this.lifetime?.Cancel();
             this.lifetime?.Dispose();
