@@ -52,7 +52,7 @@ public class LockTests
         {
             var window = new Window { Content = new Grid() };
             window.Show();
-            string?[] Buttons() => window.GetVisualDescendants().OfType<Button>().Where(b => b.IsVisible).Select(b => b.Content as string).ToArray();
+            string[] Buttons() => window.GetVisualDescendants().OfType<Button>().Where(b => b.IsVisible).Select(b => (string)b.Content!).ToArray();
             БезопасностьИсполнения.Текст(window, "fault");
             Assert.Equal([Перевод.ПовториПопытку], Buttons());
             БезопасностьИсполнения.Ссылка(window, "link");
