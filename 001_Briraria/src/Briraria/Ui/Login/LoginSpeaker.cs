@@ -367,10 +367,11 @@ internal static class LoginSpeaker
   /// </summary>
   private static bool Supervise(Process process, string? tempFile)
   {
-    TaskCompletionSource<bool> started = new();
-    void Surrendered(object? _, EventArgs __)
+    TaskCompletionSource<bool> started = new(TaskCreationOptions.RunContinuationsAsynchronously);
+    // Awaits the verdict: WaitForExit can raise Exited itself, before the verdict is set.
+    async void Surrendered(object? _, EventArgs __)
     {
-      if (!started.Task.Result)
+      if (!await started.Task.ConfigureAwait(false))
       {
         return;
       }
