@@ -7,7 +7,7 @@ using Briraria.Configuration;
 using Briraria.Host.Contracts;
 using Briraria.Sealing;
 using Xunit;
-using 쨼;
+using Briraria.Desktop.Platform;
 
 namespace Briraria.Tests;
 
@@ -115,10 +115,10 @@ public class SessionFileStoreTests : IDisposable
 
 public class PrimaryIpv6Tests
 {
-    private static 쨼쩗 Adapter(string name, NetworkInterfaceType type, OperationalStatus status, bool gateway, params string[] addresses) =>
+    private static InterfaceSnapshot Adapter(string name, NetworkInterfaceType type, OperationalStatus status, bool gateway, params string[] addresses) =>
         new(name, name, type, status, [0x02, 0, 0, 0, 0, (byte)name.Length], gateway,
             addresses.Select(IPAddress.Parse).ToList(),
-            addresses.Select(a => new 쨼쩘(IPAddress.Parse(a), false, false, false)).ToList());
+            addresses.Select(a => new Ipv6Candidate(IPAddress.Parse(a), false, false, false)).ToList());
 
     [Fact]
     public void Select_prefers_an_up_physical_adapter_with_a_global_address()
@@ -130,8 +130,8 @@ public class PrimaryIpv6Tests
             Adapter("wlan0", NetworkInterfaceType.Wireless80211, OperationalStatus.Up, false, "fe80::5"),
             Adapter("eth0", NetworkInterfaceType.Ethernet, OperationalStatus.Up, false, "fe80::1", "2001:db8::3"),
         ], []);
-        Assert.Equal("2001:db8::3", picked.쨻());
-        Assert.NotEqual(string.Empty, picked.쨼());
+        Assert.Equal("2001:db8::3", picked.Ipv6Address());
+        Assert.NotEqual(string.Empty, picked.MacAddress());
     }
 
     [Fact]
@@ -139,10 +139,10 @@ public class PrimaryIpv6Tests
     {
         var wifi = Adapter("wlan0", NetworkInterfaceType.Wireless80211, OperationalStatus.Up, false, "2001:db8::9");
         var wired = Adapter("eth0", NetworkInterfaceType.Ethernet, OperationalStatus.Up, false, "2001:db8::3");
-        Assert.Equal("2001:db8::9", PrimaryIpv6AddressResolver.Select([wired, wifi], [IPAddress.Parse("2001:db8::9")]).쨻());
+        Assert.Equal("2001:db8::9", PrimaryIpv6AddressResolver.Select([wired, wifi], [IPAddress.Parse("2001:db8::9")]).Ipv6Address());
 
         var none = PrimaryIpv6AddressResolver.Select([Adapter("lo", NetworkInterfaceType.Loopback, OperationalStatus.Up, false, "::1")], []);
-        Assert.Equal(string.Empty, none.쨻());
-        Assert.Equal(string.Empty, none.쨼());
+        Assert.Equal(string.Empty, none.Ipv6Address());
+        Assert.Equal(string.Empty, none.MacAddress());
     }
 }

@@ -8,7 +8,7 @@ using Briraria.Shell.Host;
 using Briraria.Shell.Resources;
 using SeatGuard;
 using Xunit;
-using 쨼;
+using Briraria.Desktop.Platform;
 
 namespace Briraria.Tests;
 
@@ -53,10 +53,10 @@ public class LockTests
             var window = new Window { Content = new Grid() };
             window.Show();
             string[] Buttons() => window.GetVisualDescendants().OfType<Button>().Where(b => b.IsVisible).Select(b => (string)b.Content!).ToArray();
-            БезопасностьИсполнения.Текст(window, "fault");
-            Assert.Equal([Перевод.ПовториПопытку], Buttons());
-            БезопасностьИсполнения.Ссылка(window, "link");
-            Assert.Equal([Перевод.Ок], Buttons());
+            SecurityOverlay.ShowText(window, "fault");
+            Assert.Equal([OverlayText.TryAgain], Buttons());
+            SecurityOverlay.ShowLink(window, "link");
+            Assert.Equal([OverlayText.Ok], Buttons());
             window.Close();
         }, CancellationToken.None);
     }
@@ -88,13 +88,13 @@ public class LockTests
     [InlineData(65, false, false, false, false, false, false)] // a plain key passes
     public void The_windows_hook_suppresses_only_the_escape_chords(int vk, bool alt, bool control, bool shift, bool windows, bool enabled, bool suppressed)
     {
-        Assert.Equal(suppressed, 쨼쩉.ShouldSuppress(vk, alt, control, shift, windows, enabled));
+        Assert.Equal(suppressed, WindowsKeyboardHook.ShouldSuppress(vk, alt, control, shift, windows, enabled));
     }
 
     [Fact]
     public void The_tracker_swallows_the_release_of_a_swallowed_key_and_remembers_modifiers()
     {
-        var tracker = new 쨼쩉.ModifierTracker();
+        var tracker = new WindowsKeyboardHook.ModifierTracker();
         Assert.False(tracker.Update(18, isDown: true, altDown: true, enabled: true));
         Assert.True(tracker.Current.Alt);
         Assert.True(tracker.Update(9, isDown: true, altDown: false, enabled: true));

@@ -1,7 +1,6 @@
 using Briraria.Host.Contracts;
 using SeatGuard;
 using Xunit;
-using 쨻;
 using static Briraria.SessionMonitor;
 
 namespace Briraria.Tests;

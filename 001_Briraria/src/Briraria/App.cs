@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
-using 쨻;
 
 namespace Briraria;
 
@@ -12,7 +11,7 @@ public partial class App : Application
     public override void OnFrameworkInitializationCompleted()
     {
         // Only a classic desktop lifetime gets a main window. Other lifetimes start with none.
-        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop) desktop.MainWindow = new 쩚();
+        if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop) desktop.MainWindow = new ShellWindow();
         base.OnFrameworkInitializationCompleted();
     }
 }

@@ -1,6 +1,5 @@
 using System.Runtime.InteropServices;
 using NAudio.Wave;
-using 쨻;
 
 namespace Briraria;
 

@@ -1,4 +1,3 @@
-using 쨻;
 
 namespace Briraria;
 
@@ -43,7 +42,7 @@ internal static partial class SessionFileStore
 				// A newer write or delete has already landed, so this older data is dropped. The
 				// finally block still removes the temp file.
 				if (Versions.TryGetValue(fullPath, out long latest) && latest > version) return;
-				쨻(tempPath, fullPath);
+				ReplaceFile(tempPath, fullPath);
 				Versions[fullPath] = version;
 			}
 		}
@@ -152,7 +151,7 @@ internal static partial class SessionFileStore
 	/// <summary>
 	/// Puts the finished temp file in the target's place in one step, replacing any older target.
 	/// </summary>
-	private static void 쨻(string tempPath, string targetPath)
+	private static void ReplaceFile(string tempPath, string targetPath)
 	{
 		File.Move(tempPath, targetPath, overwrite: true);
 	}

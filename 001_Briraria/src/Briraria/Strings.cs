@@ -46,10 +46,10 @@ internal static class Strings
 /// <summary>
 /// Headings and buttons of the security overlay.
 /// </summary>
-internal static class Перевод
+internal static class OverlayText
 {
-    internal static string Ок => "OK";
-    internal static string ПовториПопытку => "Try again";
-    internal static string ПроцессНеНайден() => "A seat check needs attention.";
-    internal static string ФлажокБезопасен() => "The exam cannot go on on this computer.";
+    internal static string Ok => "OK";
+    internal static string TryAgain => "Try again";
+    internal static string SeatCheckHeading() => "A seat check needs attention.";
+    internal static string ExamStoppedHeading() => "The exam cannot go on on this computer.";
 }

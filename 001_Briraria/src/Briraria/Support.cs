@@ -47,18 +47,18 @@ internal static class NativeLibAccess
 /// <summary>
 /// The seat check whose fault the security overlay shows, run again by the overlay's retry.
 /// </summary>
-internal static class Проверка
+internal static class SeatCheckRetry
 {
-    private static Action? _последняя;
+    private static Action? _last;
 
-    internal static void Запомнить(Action проверка) => _последняя = проверка;
+    internal static void Remember(Action check) => _last = check;
 
     /// <summary>
     /// Posted, so the check runs after the overlay's retry has hidden it, and a fault that stays
     /// shows the overlay again.
     /// </summary>
-    public static void Повторить()
+    public static void Retry()
     {
-        if (_последняя is { } проверка) Avalonia.Threading.Dispatcher.UIThread.Post(проверка);
+        if (_last is { } check) Avalonia.Threading.Dispatcher.UIThread.Post(check);
     }
 }

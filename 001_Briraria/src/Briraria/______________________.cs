@@ -7,111 +7,111 @@ using Avalonia.Media;
 
 namespace Briraria;
 
-internal static class БезопасностьИсполнения
+internal static class SecurityOverlay
 {
     /// <summary>
     /// Keys each window to its own overlay without keeping the window alive after it is closed.
     /// </summary>
-    private static readonly ConditionalWeakTable<Window, Валидатор> _состояния = new();
+    private static readonly ConditionalWeakTable<Window, OverlayState> _states = new();
 
-    public static void Текст(Window родитель, string текст)
+    public static void ShowText(Window parent, string text)
     {
-        var контейнер = ПолучитьКонтейнер(родитель);
-        if (!_состояния.TryGetValue(родитель, out var состояние))
+        var container = GetContainer(parent);
+        if (!_states.TryGetValue(parent, out var state))
         {
-            состояние = new Валидатор(родитель);
-            _состояния.Add(родитель, состояние);
+            state = new OverlayState(parent);
+            _states.Add(parent, state);
         }
 
         // A control can have only one parent, so the overlay is attached only on first use or
         // after removal.
-        if (состояние.Корень.Parent == null)
-            контейнер.Children.Add(состояние.Корень);
+        if (state.Root.Parent == null)
+            container.Children.Add(state.Root);
 
-        состояние.Показать(контейнер, текст, показатьПовтор: true);
+        state.Show(container, text, showRetry: true);
     }
 
-    public static void Ссылка(Window родитель, string ссылка)
+    public static void ShowLink(Window parent, string message)
     {
-        var контейнер = ПолучитьКонтейнер(родитель);
-        if (!_состояния.TryGetValue(родитель, out var состояние))
+        var container = GetContainer(parent);
+        if (!_states.TryGetValue(parent, out var state))
         {
-            состояние = new Валидатор(родитель);
-            _состояния.Add(родитель, состояние);
+            state = new OverlayState(parent);
+            _states.Add(parent, state);
         }
 
-        if (состояние.Корень.Parent == null)
-            контейнер.Children.Add(состояние.Корень);
+        if (state.Root.Parent == null)
+            container.Children.Add(state.Root);
 
-        состояние.Показать(контейнер, ссылка, показатьПовтор: false);
+        state.Show(container, message, showRetry: false);
     }
 
     /// <summary>
     /// Hides and unlocks but keeps the overlay attached and registered, so the next show reuses it.
     /// </summary>
-    public static void Скрыть(Window родитель)
+    public static void Hide(Window parent)
     {
-        if (!_состояния.TryGetValue(родитель, out var состояние))
+        if (!_states.TryGetValue(parent, out var state))
             return;
 
-        состояние.Корень.IsVisible = false;
-        состояние.Разблокировать();
+        state.Root.IsVisible = false;
+        state.Unlock();
     }
 
-    public static void Удалить(Window родитель)
+    public static void Remove(Window parent)
     {
-        if (!_состояния.TryGetValue(родитель, out var состояние))
+        if (!_states.TryGetValue(parent, out var state))
             return;
 
-        состояние.Корень.IsVisible = false;
-        состояние.Разблокировать();
+        state.Root.IsVisible = false;
+        state.Unlock();
         // Unlocking comes first so the recorded controls get their prior state back before the
         // overlay is detached.
-        if (состояние.Корень.Parent is Panel панель)
-            панель.Children.Remove(состояние.Корень);
-        _состояния.Remove(родитель);
+        if (state.Root.Parent is Panel panel)
+            panel.Children.Remove(state.Root);
+        _states.Remove(parent);
     }
 
     /// <summary>
     /// The overlay has to be a sibling of the content. A window whose content is not a panel gets
     /// that content wrapped in a Grid, which stacks both in one cell.
     /// </summary>
-    private static Panel ПолучитьКонтейнер(Window родитель)
+    private static Panel GetContainer(Window parent)
     {
-        if (родитель.Content is Panel панель)
-            return панель;
+        if (parent.Content is Panel panel)
+            return panel;
 
-        var контейнер = new Grid();
-        var старое = родитель.Content;
+        var container = new Grid();
+        var old = parent.Content;
         // The old content must leave the window before the Grid can take it as a child.
-        родитель.Content = контейнер;
-        if (старое != null)
+        parent.Content = container;
+        if (old != null)
         {
-            if (старое is Control управляющий)
-                контейнер.Children.Add(управляющий);
+            if (old is Control control)
+                container.Children.Add(control);
             else
-                контейнер.Children.Add(new ContentControl { Content = старое, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch });
+                container.Children.Add(new ContentControl { Content = old, HorizontalAlignment = HorizontalAlignment.Stretch, VerticalAlignment = VerticalAlignment.Stretch });
         }
 
-        return контейнер;
+        return container;
     }
 
     /// <summary>
     /// Holds one window's overlay and the enabled state of each control it turned off.
     /// </summary>
-    private sealed class Валидатор
+    private sealed class OverlayState
     {
-        private readonly List<(Control контрол, bool была)> _выключенные = [];
-        private bool _заблокировано;
-        private readonly TextBlock _заметка;
-        private readonly Button Кнопка;
-        private readonly Button ПовторКнопка;
-        private bool? _показатьПовтор;
-        private readonly TextBlock _ссылка;
+        private readonly List<(Control control, bool wasEnabled)> _disabled = [];
+        private bool _locked;
+        private readonly TextBlock _heading;
+        private readonly Button CloseButton;
+        private readonly Button RetryButton;
+        private bool? _showRetry;
+        private readonly TextBlock _message;
 
-        public Валидатор(Window родитель)
+        public OverlayState(Window parent)
         {
-            _заметка = new TextBlock
+            _heading = new TextBlock
             {
                 FontSize = 24,
                 FontWeight = FontWeight.SemiBold,
@@ -120,23 +120,23 @@ internal static class БезопасностьИсполнения
                 HorizontalAlignment = HorizontalAlignment.Center
             };
 
-            Кнопка = new Button
+            CloseButton = new Button
             {
-                Content = Перевод.Ок,
+                Content = OverlayText.Ok,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Padding = new Thickness(18, 8)
             };
-            Кнопка.Click += (_, _) => родитель.Close();
+            CloseButton.Click += (_, _) => parent.Close();
 
-            ПовторКнопка = new Button
+            RetryButton = new Button
             {
-                Content = Перевод.ПовториПопытку,
+                Content = OverlayText.TryAgain,
                 HorizontalAlignment = HorizontalAlignment.Center,
                 Padding = new Thickness(18, 8),
                 IsVisible = false
             };
 
-            _ссылка = new TextBlock
+            _message = new TextBlock
             {
                 TextWrapping = TextWrapping.Wrap,
                 TextAlignment = TextAlignment.Center,
@@ -148,7 +148,7 @@ internal static class БезопасностьИсполнения
                 HorizontalAlignment = HorizontalAlignment.Center
             };
 
-            Корень = new Border
+            Root = new Border
             {
                 Background = new SolidColorBrush(Color.FromUInt32(0xFFE9E7E0)),
                 IsVisible = false,
@@ -161,69 +161,69 @@ internal static class БезопасностьИсполнения
                     HorizontalAlignment = HorizontalAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center,
                     Spacing = 16,
-                    Children = { _заметка, _ссылка, Кнопка, ПовторКнопка }
+                    Children = { _heading, _message, CloseButton, RetryButton }
                 }
             };
             // Unlocks but keeps the overlay attached for later calls.
-            ПовторКнопка.Click += (_, _) =>
+            RetryButton.Click += (_, _) =>
             {
-                Проверка.Повторить();
-                Корень.IsVisible = false;
-                Разблокировать();
+                SeatCheckRetry.Retry();
+                Root.IsVisible = false;
+                Unlock();
             };
         }
 
-        public Border Корень { get; }
+        public Border Root { get; }
 
-        public void Показать(Panel контейнер, string ссылка, bool показатьПовтор)
+        public void Show(Panel container, string message, bool showRetry)
         {
             // A repeated call with the same text and form does nothing, so it neither logs nor
             // locks again.
-            if (Корень.IsVisible && _ссылка.Text == ссылка && _показатьПовтор == показатьПовтор)
+            if (Root.IsVisible && _message.Text == message && _showRetry == showRetry)
                 return;
 
-            _показатьПовтор = показатьПовтор;
-            _заметка.Text = показатьПовтор ? Перевод.ПроцессНеНайден() : Перевод.ФлажокБезопасен();
-            _ссылка.Text = ссылка;
-            Кнопка.IsVisible = !показатьПовтор;
-            ПовторКнопка.IsVisible = показатьПовтор;
-            Корень.IsVisible = true;
-            Заблокировать(контейнер);
+            _showRetry = showRetry;
+            _heading.Text = showRetry ? OverlayText.SeatCheckHeading() : OverlayText.ExamStoppedHeading();
+            _message.Text = message;
+            CloseButton.IsVisible = !showRetry;
+            RetryButton.IsVisible = showRetry;
+            Root.IsVisible = true;
+            Lock(container);
             // Keeps the overlay above sibling controls.
-            Корень.ZIndex = 100;
+            Root.ZIndex = 100;
 
-            System.Diagnostics.Trace.TraceWarning(ссылка);
+            System.Diagnostics.Trace.TraceWarning(message);
         }
 
-        public void Заблокировать(Panel контейнер)
+        public void Lock(Panel container)
         {
             // A second lock would record already disabled controls as disabled, and unlocking
             // would then leave them off.
-            if (_заблокировано)
+            if (_locked)
                 return;
 
             // Only direct children are switched off. The overlay is skipped so its buttons stay
             // usable.
-            foreach (Control контрол in контейнер.Children)
+            foreach (Control control in container.Children)
             {
-                if (контрол == Корень)
+                if (control == Root)
                     continue;
 
-                _выключенные.Add((контрол, контрол.IsEnabled));
-                контрол.IsEnabled = false;
+                _disabled.Add((control, control.IsEnabled));
+                control.IsEnabled = false;
             }
-            _заблокировано = true;
+            _locked = true;
         }
 
-        public void Разблокировать()
+        public void Unlock()
         {
-            if (!_заблокировано)
+            if (!_locked)
                 return;
 
-            foreach (var (контрол, была) in _выключенные)
-                контрол.IsEnabled = была;
-            _выключенные.Clear();
-            _заблокировано = false;
+            foreach (var (control, wasEnabled) in _disabled)
+                control.IsEnabled = wasEnabled;
+            _disabled.Clear();
+            _locked = false;
         }
     }
 }

@@ -3,7 +3,7 @@ using Briraria.Host.Contracts;
 using Avalonia.Media;
 
 
-namespace 쨻;
+namespace Briraria;
 
 
 

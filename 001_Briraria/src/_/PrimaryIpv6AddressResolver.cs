@@ -9,7 +9,7 @@ using System.Net.Sockets;
 using NetInterfaceType = System.Net.NetworkInformation.NetworkInterfaceType;
 using NetOperationalStatus = System.Net.NetworkInformation.OperationalStatus;
 
-namespace 쨼;
+namespace Briraria.Desktop.Platform;
 
 /// <summary>
 /// Selects the IPv6 address of the primary physical network adapter, together with the adapter's hardware address.
@@ -48,16 +48,16 @@ internal static class PrimaryIpv6AddressResolver
     /// Returns the active primary physical-adapter IPv6 selection.
     /// </summary>
     /// <returns>
-    /// A <see cref="쨼쩙"/> snapshot containing the adapter's selected IPv6 address and hardware address.
+    /// A <see cref="Ipv6Selection"/> snapshot containing the adapter's selected IPv6 address and hardware address.
     /// </returns>
-    public static 쨼쩙 Resolve()
+    public static Ipv6Selection Resolve()
     {
         // Read once before the loop and shared by all interfaces. It is empty off Linux.
         Dictionary<string, LinkAddressFlags> linkState = ReadLinuxFlags();
-        List<쨼쩗> snapshots = new();
+        List<InterfaceSnapshot> snapshots = new();
         foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
         {
-            if (PrimaryIpv6AddressResolver.TryCreateSnapshot(networkInterface, linkState, out 쨼쩗 snapshot))
+            if (PrimaryIpv6AddressResolver.TryCreateSnapshot(networkInterface, linkState, out InterfaceSnapshot snapshot))
             {
                 snapshots.Add(snapshot);
             }
@@ -69,20 +69,20 @@ internal static class PrimaryIpv6AddressResolver
     /// <summary>
     /// Deterministically selects from interface snapshots.
     /// </summary>
-    internal static 쨼쩙 Select(IReadOnlyList<쨼쩗> interfaces, IReadOnlyList<IPAddress> defaultRouteSources)
+    internal static Ipv6Selection Select(IReadOnlyList<InterfaceSnapshot> interfaces, IReadOnlyList<IPAddress> defaultRouteSources)
     {
         var selectedMac = string.Empty;
         var selectedAddress = string.Empty;
         var bestScore = long.MinValue;
 
-        foreach (쨼쩗 item in interfaces)
+        foreach (InterfaceSnapshot item in interfaces)
         {
-            if (!PrimaryIpv6AddressResolver.IsEligible(item) || !PrimaryIpv6AddressResolver.TryFormatMac(item.쨿(), out string interfaceMac))
+            if (!PrimaryIpv6AddressResolver.IsEligible(item) || !PrimaryIpv6AddressResolver.TryFormatMac(item.Mac(), out string interfaceMac))
             {
                 continue;
             }
 
-            string address = PrimaryIpv6AddressResolver.SelectAddress(item.쩂(), item.쨿(), out int score);
+            string address = PrimaryIpv6AddressResolver.SelectAddress(item.Candidates(), item.Mac(), out int score);
             // Weights are layered so each factor only breaks ties of the ones above it. Having an
             // address adds 10,000,000, owning the default-route source adds 5,000,000 and having a
             // gateway adds 1,000,000. The address score times 1000 is at most 475,000, and the
@@ -101,18 +101,18 @@ internal static class PrimaryIpv6AddressResolver
             selectedAddress = address;
         }
 
-        return new 쨼쩙(selectedAddress, selectedMac);
+        return new Ipv6Selection(selectedAddress, selectedMac);
     }
 
-    private static bool TryCreateSnapshot(NetworkInterface networkInterface, Dictionary<string, LinkAddressFlags> linkState, out 쨼쩗 snapshot)
+    private static bool TryCreateSnapshot(NetworkInterface networkInterface, Dictionary<string, LinkAddressFlags> linkState, out InterfaceSnapshot snapshot)
     {
-        snapshot = default(쨼쩗);
+        snapshot = default(InterfaceSnapshot);
 
         try
         {
             IPInterfaceProperties iPProperties = networkInterface.GetIPProperties();
             var list = new List<IPAddress>();
-            var list2 = new List<쨼쩘>();
+            var list2 = new List<Ipv6Candidate>();
 
             foreach (UnicastIPAddressInformation unicast in iPProperties.UnicastAddresses)
             {
@@ -143,11 +143,11 @@ internal static class PrimaryIpv6AddressResolver
                     isUnusable = value.IsUnusable;
                 }
 
-                list2.Add(new 쨼쩘(address, isTemporary, isDeprecated, isUnusable));
+                list2.Add(new Ipv6Candidate(address, isTemporary, isDeprecated, isUnusable));
             }
 
             // A missing physical address becomes an empty array, which TryFormatMac later rejects.
-            snapshot = new 쨼쩗(networkInterface.Name, networkInterface.Description, networkInterface.NetworkInterfaceType, networkInterface.OperationalStatus, networkInterface.GetPhysicalAddress()?.GetAddressBytes() ?? Array.Empty<byte>(), PrimaryIpv6AddressResolver.HasDefaultGateway(iPProperties), list, list2);
+            snapshot = new InterfaceSnapshot(networkInterface.Name, networkInterface.Description, networkInterface.NetworkInterfaceType, networkInterface.OperationalStatus, networkInterface.GetPhysicalAddress()?.GetAddressBytes() ?? Array.Empty<byte>(), PrimaryIpv6AddressResolver.HasDefaultGateway(iPProperties), list, list2);
             return true;
         }
         catch (Exception ex) when (ex is NetworkInformationException || ex is PlatformNotSupportedException || ex is IOException || ex is UnauthorizedAccessException)
@@ -156,12 +156,12 @@ internal static class PrimaryIpv6AddressResolver
         }
     }
 
-    private static bool IsEligible(쨼쩗 snapshot)
+    private static bool IsEligible(InterfaceSnapshot snapshot)
     {
-        bool isExcluded = !(snapshot.쨾() == NetOperationalStatus.Up);
+        bool isExcluded = !(snapshot.Status() == NetOperationalStatus.Up);
         if (!isExcluded)
         {
-            NetInterfaceType interfaceType = snapshot.쨽();
+            NetInterfaceType interfaceType = snapshot.Type();
             bool isExcludedType;
             switch (interfaceType)
             {
@@ -179,14 +179,14 @@ internal static class PrimaryIpv6AddressResolver
             isExcluded = isExcludedType;
         }
 
-        if (isExcluded || snapshot.쨽() == ProprietaryVirtualInterfaceType)
+        if (isExcluded || snapshot.Type() == ProprietaryVirtualInterfaceType)
         {
             return false;
         }
 
         // Name and description are checked separately, so either one looking virtual excludes the
         // adapter.
-        if (PrimaryIpv6AddressResolver.IsVirtualName(snapshot.쨻()) || PrimaryIpv6AddressResolver.IsVirtualName(snapshot.쨼()))
+        if (PrimaryIpv6AddressResolver.IsVirtualName(snapshot.Name()) || PrimaryIpv6AddressResolver.IsVirtualName(snapshot.Description()))
         {
             return false;
         }
@@ -269,7 +269,7 @@ internal static class PrimaryIpv6AddressResolver
         return false;
     }
 
-    private static long ComputeInterfaceScore(쨼쩗 snapshot, IReadOnlyList<IPAddress> defaultRouteSources, bool hasAddress, int addressScore)
+    private static long ComputeInterfaceScore(InterfaceSnapshot snapshot, IReadOnlyList<IPAddress> defaultRouteSources, bool hasAddress, int addressScore)
     {
         long num = 0L;
         if (PrimaryIpv6AddressResolver.OwnsDefaultRouteSource(snapshot, defaultRouteSources))
@@ -277,7 +277,7 @@ internal static class PrimaryIpv6AddressResolver
             num += 5000000L;
         }
 
-        if (snapshot.쩀())
+        if (snapshot.HasGateway())
         {
             num += 1000000L;
         }
@@ -288,14 +288,14 @@ internal static class PrimaryIpv6AddressResolver
             num += addressScore * 1000L;
         }
 
-        return num + PrimaryIpv6AddressResolver.GetInterfaceTypeScore(snapshot.쨽());
+        return num + PrimaryIpv6AddressResolver.GetInterfaceTypeScore(snapshot.Type());
     }
 
-    private static bool OwnsDefaultRouteSource(쨼쩗 snapshot, IReadOnlyList<IPAddress> defaultRouteSources)
+    private static bool OwnsDefaultRouteSource(InterfaceSnapshot snapshot, IReadOnlyList<IPAddress> defaultRouteSources)
     {
         foreach (IPAddress source in defaultRouteSources)
         {
-            foreach (IPAddress address in snapshot.쩁())
+            foreach (IPAddress address in snapshot.Addresses())
             {
                 if (PrimaryIpv6AddressResolver.AddressesEqual(address, source))
                 {
@@ -324,16 +324,16 @@ internal static class PrimaryIpv6AddressResolver
         };
     }
 
-    private static string SelectAddress(IReadOnlyList<쨼쩘> candidates, byte[] macBytes, out int bestScore)
+    private static string SelectAddress(IReadOnlyList<Ipv6Candidate> candidates, byte[] macBytes, out int bestScore)
     {
         var selected = string.Empty;
         bestScore = 0;
 
-        foreach (쨼쩘 item in candidates)
+        foreach (Ipv6Candidate item in candidates)
         {
-            if (!item.쨾() && PrimaryIpv6AddressResolver.TryScoreAddress(item, macBytes, out int score))
+            if (!item.IsUnusable() && PrimaryIpv6AddressResolver.TryScoreAddress(item, macBytes, out int score))
             {
-                string text = PrimaryIpv6AddressResolver.NormalizeAddress(item.쨻());
+                string text = PrimaryIpv6AddressResolver.NormalizeAddress(item.Address());
                 // The score must be strictly greater than the best so far, which starts at 0, so
                 // equal scores keep the earlier candidate. If nothing qualifies, the result is
                 // empty and the score is 0.
@@ -348,10 +348,10 @@ internal static class PrimaryIpv6AddressResolver
         return selected;
     }
 
-    private static bool TryScoreAddress(쨼쩘 candidate, byte[] macBytes, out int score)
+    private static bool TryScoreAddress(Ipv6Candidate candidate, byte[] macBytes, out int score)
     {
         score = 0;
-        System.Net.IPAddress address = candidate.쨻();
+        System.Net.IPAddress address = candidate.Address();
         // Site-local (fec0::/10), IPv4-mapped, multicast, loopback and unspecified addresses are
         // never candidates.
         if (address.AddressFamily != AddressFamily.InterNetworkV6 || System.Net.IPAddress.IsLoopback(address) || address.IsIPv6Multicast || address.IsIPv6SiteLocal || address.Equals(System.Net.IPAddress.IPv6Any) || address.IsIPv4MappedToIPv6)
@@ -369,12 +369,12 @@ internal static class PrimaryIpv6AddressResolver
         }
 
         score = num;
-        if (!candidate.쨼())
+        if (!candidate.IsTemporary())
         {
             score += 50;
         }
 
-        if (!candidate.쨽())
+        if (!candidate.IsDeprecated())
         {
             score += 20;
         }

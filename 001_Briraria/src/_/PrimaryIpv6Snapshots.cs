@@ -2,13 +2,13 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.NetworkInformation;
 
-namespace 쨼;
+namespace Briraria.Desktop.Platform;
 
 /// <summary>
 /// One network interface as PrimaryIpv6AddressResolver reads it: name, description, type, status,
 /// hardware address, whether it has a default gateway, its unicast addresses and its IPv6 candidates.
 /// </summary>
-internal readonly struct 쨼쩗(
+internal readonly struct InterfaceSnapshot(
     string name,
     string description,
     NetworkInterfaceType type,
@@ -16,34 +16,34 @@ internal readonly struct 쨼쩗(
     byte[] mac,
     bool hasGateway,
     List<IPAddress> addresses,
-    List<쨼쩘> candidates)
+    List<Ipv6Candidate> candidates)
 {
-    public string 쨻() => name;
-    public string 쨼() => description;
-    public NetworkInterfaceType 쨽() => type;
-    public OperationalStatus 쨾() => status;
-    public byte[] 쨿() => mac;
-    public bool 쩀() => hasGateway;
-    public IReadOnlyList<IPAddress> 쩁() => addresses;
-    public IReadOnlyList<쨼쩘> 쩂() => candidates;
+    public string Name() => name;
+    public string Description() => description;
+    public NetworkInterfaceType Type() => type;
+    public OperationalStatus Status() => status;
+    public byte[] Mac() => mac;
+    public bool HasGateway() => hasGateway;
+    public IReadOnlyList<IPAddress> Addresses() => addresses;
+    public IReadOnlyList<Ipv6Candidate> Candidates() => candidates;
 }
 
 /// <summary>
 /// An IPv6 address of an interface with its temporary, deprecated and unusable flags.
 /// </summary>
-internal readonly struct 쨼쩘(IPAddress address, bool isTemporary, bool isDeprecated, bool isUnusable)
+internal readonly struct Ipv6Candidate(IPAddress address, bool isTemporary, bool isDeprecated, bool isUnusable)
 {
-    public IPAddress 쨻() => address;
-    public bool 쨼() => isTemporary;
-    public bool 쨽() => isDeprecated;
-    public bool 쨾() => isUnusable;
+    public IPAddress Address() => address;
+    public bool IsTemporary() => isTemporary;
+    public bool IsDeprecated() => isDeprecated;
+    public bool IsUnusable() => isUnusable;
 }
 
 /// <summary>
 /// The selected IPv6 address and the hardware address of its adapter; both empty when none is eligible.
 /// </summary>
-internal readonly struct 쨼쩙(string ipv6Address, string macAddress)
+internal readonly struct Ipv6Selection(string ipv6Address, string macAddress)
 {
-    public string 쨻() => ipv6Address;
-    public string 쨼() => macAddress;
+    public string Ipv6Address() => ipv6Address;
+    public string MacAddress() => macAddress;
 }

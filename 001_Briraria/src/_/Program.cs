@@ -4,7 +4,7 @@ using System.IO;
 using Avalonia.Media;
 using Avalonia.Media.Fonts;
 
-namespace 쨻;
+namespace Briraria;
 
 internal static class Program
 {
@@ -12,7 +12,7 @@ internal static class Program
     public static void Main(string[] args)
     {
         Briraria.Bootstrap.EmbeddedAssemblies.Install();
-        쩡.쨻();
+        PlatformStartup.Prepare();
         AppBuilder builder = BuildAvaloniaApp();
         Avalonia.ClassicDesktopStyleApplicationLifetimeExtensions
             .StartWithClassicDesktopLifetime(builder, args);

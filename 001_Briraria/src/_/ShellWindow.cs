@@ -1,20 +1,19 @@
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Briraria;
 
-namespace 쨻;
+namespace Briraria;
 
 /// <summary>
 /// The shell's main window: a status line, the content area where a module shows its view, and
 /// the version line.
 /// </summary>
-internal sealed partial class 쩚 : Window
+internal sealed partial class ShellWindow : Window
 {
     private readonly TextBlock _status;
     private readonly ContentControl _content;
 
-    public 쩚()
+    public ShellWindow()
     {
         Title = Strings.AppName();
         Width = 1024;

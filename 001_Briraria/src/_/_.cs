@@ -4,9 +4,9 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace 쨼
+namespace Briraria.Desktop.Platform
 {
-    internal sealed class 쨼쩉 : IDisposable
+    internal sealed class WindowsKeyboardHook : IDisposable
     {
         private delegate nint HookProcedure(int nCode, nint wParam, nint lParam);
 
@@ -48,13 +48,13 @@ namespace 쨼
 
         private const uint WmQuit = 18u;
 
-        private static readonly 쨼쩉.ModifierTracker s_tracker = new 쨼쩉.ModifierTracker();
+        private static readonly WindowsKeyboardHook.ModifierTracker s_tracker = new WindowsKeyboardHook.ModifierTracker();
 
         private static readonly object s_sync = new object();
 
-        private static readonly List<쨼쩉> s_active = new List<쨼쩉>();
+        private static readonly List<WindowsKeyboardHook> s_active = new List<WindowsKeyboardHook>();
 
-        private static readonly List<쨼쩉> s_orphaned = new List<쨼쩉>();
+        private static readonly List<WindowsKeyboardHook> s_orphaned = new List<WindowsKeyboardHook>();
 
         private static int s_enabled;
 
@@ -70,13 +70,13 @@ namespace 쨼
         /// Keeps the delegate reachable while native code holds a pointer to it. Stop calls
         /// GC.KeepAlive on it for the same reason.
         /// </summary>
-        private readonly 쨼쩉.HookProcedure _callback;
+        private readonly WindowsKeyboardHook.HookProcedure _callback;
 
         private readonly uint _threadId;
 
         private readonly Thread _thread;
 
-        private 쨼쩉(nint hookHandle, 쨼쩉.HookProcedure callback, uint threadId, Thread thread)
+        private WindowsKeyboardHook(nint hookHandle, WindowsKeyboardHook.HookProcedure callback, uint threadId, Thread thread)
         {
             _hookHandle = hookHandle;
             _callback = callback;
@@ -91,7 +91,7 @@ namespace 쨼
         /// <summary>
         /// Returns null on non-Windows, if SetWindowsHookEx fails, or on a startup timeout.
         /// </summary>
-        public static 쨼쩉? 쨻()
+        public static WindowsKeyboardHook? Install()
         {
             if (!OperatingSystem.IsWindows())
             {
@@ -100,12 +100,12 @@ namespace 쨼
             ManualResetEventSlim ready = new ManualResetEventSlim(initialState: false);
             // A shared reference object, so this thread can still see the abandon flag after the
             // caller has returned.
-            쨼쩉.StartState state = new 쨼쩉.StartState();
-            쨼쩉? created = null;
+            WindowsKeyboardHook.StartState state = new WindowsKeyboardHook.StartState();
+            WindowsKeyboardHook? created = null;
             new Thread(() =>
             {
                 s_tracker.Reset();
-                쨼쩉.HookProcedure callback = new 쨼쩉.HookProcedure(HookCallback);
+                WindowsKeyboardHook.HookProcedure callback = new WindowsKeyboardHook.HookProcedure(HookCallback);
                 // A global low-level hook (no module, thread 0) is called on this installing
                 // thread, so the message loop below must keep running for keys to reach
                 // HookCallback.
@@ -116,7 +116,7 @@ namespace 쨼
                 PeekMessage(out _, nint.Zero, 0u, 0u, 0u);
                 if (handle != nint.Zero)
                 {
-                    created = new 쨼쩉(handle, callback, threadId, Thread.CurrentThread);
+                    created = new WindowsKeyboardHook(handle, callback, threadId, Thread.CurrentThread);
                 }
                 ready.Set();
                 // Abandoned means the caller already timed out and returned null, so the hook is
@@ -165,37 +165,37 @@ namespace 쨼
             return null;
         }
 
-        public void 쨻(bool @as)
+        public void SetEnabled(bool enabled)
         {
-            Volatile.Write(ref s_enabled, @as ? 1 : 0);
+            Volatile.Write(ref s_enabled, enabled ? 1 : 0);
         }
 
         public void Dispose()
         {
-            쨼쩉.Release(this);
+            WindowsKeyboardHook.Release(this);
         }
 
         /// <summary>
         /// Stops every active instance. The list is copied first so Stop runs outside the lock.
         /// </summary>
-        public static void 쨼()
+        public static void StopAll()
         {
             if (!OperatingSystem.IsWindows())
             {
                 return;
             }
-            쨼쩉[] hooks;
+            WindowsKeyboardHook[] hooks;
             lock (s_sync)
             {
                 hooks = s_active.ToArray();
             }
-            foreach (쨼쩉 hook in hooks)
+            foreach (WindowsKeyboardHook hook in hooks)
             {
                 hook.Stop();
             }
             lock (s_sync)
             {
-                foreach (쨼쩉 hook in hooks)
+                foreach (WindowsKeyboardHook hook in hooks)
                 {
                     s_active.Remove(hook);
                 }
@@ -274,7 +274,7 @@ namespace 쨼
             return (uint)(vkCode - VkShift) <= 2u || IsWinKey(vkCode) || (uint)(vkCode - 160) <= 5u;
         }
 
-        private static void Release(쨼쩉 hook)
+        private static void Release(WindowsKeyboardHook hook)
         {
             hook.Stop();
             lock (s_sync)
@@ -343,7 +343,7 @@ namespace 쨼
             {
                 return false;
             }
-            쨼쩉.KeyboardHookData data = Marshal.PtrToStructure<쨼쩉.KeyboardHookData>(lParam);
+            WindowsKeyboardHook.KeyboardHookData data = Marshal.PtrToStructure<WindowsKeyboardHook.KeyboardHookData>(lParam);
             // Injected input is never filtered or tracked.
             if ((data.Flags & LlkhfInjected) != 0)
             {
@@ -366,7 +366,7 @@ namespace 쨼
             }
             if (data.VkCode == VkSpace || IsWinKey(data.VkCode))
             {
-                쨼쩉.ModifierTracker.Modifiers modifiers = s_tracker.Current;
+                WindowsKeyboardHook.ModifierTracker.Modifiers modifiers = s_tracker.Current;
                 // LLKHF_ALTDOWN also covers an Alt held before the tracker saw it go down.
                 TrackWinKeyDown(data.VkCode, modifiers.Alt || altDown, modifiers.Control, modifiers.Shift, modifiers.Windows, enabled);
             }
@@ -507,11 +507,11 @@ namespace 쨼
 
             internal readonly record struct Modifiers(bool Alt, bool Control, bool Shift, bool Windows);
 
-            internal 쨼쩉.ModifierTracker.Modifiers Current
+            internal WindowsKeyboardHook.ModifierTracker.Modifiers Current
             {
                 get
                 {
-                    return new 쨼쩉.ModifierTracker.Modifiers((_state & AltMask) != 0, (_state & CtrlMask) != 0, (_state & ShiftMask) != 0, (_state & WinMask) != 0);
+                    return new WindowsKeyboardHook.ModifierTracker.Modifiers((_state & AltMask) != 0, (_state & CtrlMask) != 0, (_state & ShiftMask) != 0, (_state & WinMask) != 0);
                 }
             }
 
@@ -543,7 +543,7 @@ namespace 쨼
                 bool shift = (_state & ShiftMask) != 0;
                 // A Win key-down counts as holding Windows itself, before its bit is checked.
                 bool windows = IsWinKey(vkCode) || (_state & WinMask) != 0;
-                if (!쨼쩉.ShouldSuppress(vkCode, alt, control, shift, windows, enabled))
+                if (!WindowsKeyboardHook.ShouldSuppress(vkCode, alt, control, shift, windows, enabled))
                 {
                     return false;
                 }
@@ -623,7 +623,7 @@ namespace 쨼
         }
 
         [DllImport("user32.dll", EntryPoint = "SetWindowsHookEx", SetLastError = true)]
-        private static extern nint SetWindowsHookEx(int idHook, 쨼쩉.HookProcedure lpfn, nint hMod, uint dwThreadId);
+        private static extern nint SetWindowsHookEx(int idHook, WindowsKeyboardHook.HookProcedure lpfn, nint hMod, uint dwThreadId);
 
         [DllImport("user32.dll", EntryPoint = "UnhookWindowsHookEx", SetLastError = true)]
         private static extern bool UnhookWindowsHookEx(nint hhk);
@@ -644,16 +644,16 @@ namespace 쨼
         private static extern uint GetCurrentThreadId();
 
         [DllImport("user32.dll", EntryPoint = "PeekMessage")]
-        private static extern bool PeekMessage(out 쨼쩉.Msg lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMsg);
+        private static extern bool PeekMessage(out WindowsKeyboardHook.Msg lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMsg);
 
         [DllImport("user32.dll", EntryPoint = "GetMessage")]
-        private static extern int GetMessage(out 쨼쩉.Msg lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
+        private static extern int GetMessage(out WindowsKeyboardHook.Msg lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
 
         [DllImport("user32.dll", EntryPoint = "TranslateMessage")]
-        private static extern bool TranslateMessage(ref 쨼쩉.Msg lpMsg);
+        private static extern bool TranslateMessage(ref WindowsKeyboardHook.Msg lpMsg);
 
         [DllImport("user32.dll", EntryPoint = "DispatchMessage")]
-        private static extern nint DispatchMessage(ref 쨼쩉.Msg lpMsg);
+        private static extern nint DispatchMessage(ref WindowsKeyboardHook.Msg lpMsg);
 
         [DllImport("user32.dll", EntryPoint = "PostThreadMessage", SetLastError = true)]
         private static extern bool PostThreadMessage(uint idThread, uint msg, nint wParam, nint lParam);

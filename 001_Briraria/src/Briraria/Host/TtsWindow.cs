@@ -160,7 +160,7 @@ internal sealed class TtsWindow : Window
             | Briraria.Host.Contracts.ExamSessionControl.DetectDebugger;
         // Of these flags, only ExcludeFromCapture is acted on in this window.
         if (sessionControls.HasFlag(Briraria.Host.Contracts.ExamSessionControl.ExcludeFromCapture))
-            쨻.쩧.쨻(this, true);
+            CaptureGuard.Apply(this, true);
 
         // This registration is paired with the unsubscribe in OnClosed.
         NowLivePlaybackApi.OnPlaybackStateChanged(SyncStatusText);

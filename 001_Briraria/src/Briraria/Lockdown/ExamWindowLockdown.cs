@@ -1,5 +1,4 @@
-using 쨻;
-using 쨼;
+using Briraria.Desktop.Platform;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Input;
@@ -35,9 +34,9 @@ internal sealed class ExamWindowLockdown : IDisposable
     {
         Interval = TimeSpan.FromSeconds(1)
     };
-    private 쨼쩉? _keyboardHook;
+    private WindowsKeyboardHook? _keyboardHook;
     private nint _macPanelHandle;
-    private 쨼쨿? _linuxProtection;
+    private LinuxKeyboardGrab? _linuxProtection;
     private WindowState? _enforcedState;
     private bool _restoringState;
     /// <summary>
@@ -99,8 +98,8 @@ internal sealed class ExamWindowLockdown : IDisposable
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             Briraria.Bootstrap.WindowShield.RestoreMinimized(IntPtr.Zero);
-            쨼쩉.쨼();
-            쨼쩆.쨻();
+            WindowsKeyboardHook.StopAll();
+            TaskManagerPolicy.Restore();
         };
     }
 
@@ -158,14 +157,14 @@ internal sealed class ExamWindowLockdown : IDisposable
         ApplyTaskSwitcher(controls);
 
         var prePresentation = controls.HasFlag(ExamSessionControl.ApplyingPrePresentationControls);
-        // The return value of 쩧.쨻 is passed straight to 쩥.쨻; both get the pre-presentation flag.
-        쩥.쨻(쩧.쨻(_window, prePresentation));
-        쩧.쨻(
+        // The return value of CaptureGuard.Apply is passed straight to CaptureWarning.Note; both get the pre-presentation flag.
+        CaptureWarning.Note(CaptureGuard.Apply(_window, prePresentation));
+        CaptureGuard.Apply(
             prePresentation && !controls.HasFlag(ExamSessionControl.LockingInput));
 
         if (controls.HasFlag(ExamSessionControl.EnforcingOpenPolicy) && !LinuxDesktopGuard.IsHostProtected())
         {
-            쨼쩆.쨻(
+            TaskManagerPolicy.Apply(
                 LocksCommandKeys(controls),
                 controls.HasFlag(ExamSessionControl.AllowExamClipboardBroker),
                 IsWindowedOnWindows(brokerControls ?? controls));
@@ -186,7 +185,7 @@ internal sealed class ExamWindowLockdown : IDisposable
         // While the close state is 1, the shutdown worker makes this call instead.
         if (Volatile.Read(in _closeState) != 1)
         {
-            쨼쩆.쨻();
+            TaskManagerPolicy.Restore();
         }
     }
 
@@ -202,13 +201,13 @@ internal sealed class ExamWindowLockdown : IDisposable
         _enforcedState = null;
         _activationTimer.Stop();
         _taskSwitcherTimer.Stop();
-        쨼쩈.쨻(false);
+        ForegroundKeeper.SetActive(false);
 
         if (OperatingSystem.IsWindows() || OperatingSystem.IsMacOS())
         {
             try
             {
-                쩧.쨻(_window, false);
+                CaptureGuard.Apply(_window, false);
                 if (_window.Topmost)
                 {
                     _window.Topmost = false;
@@ -230,7 +229,7 @@ internal sealed class ExamWindowLockdown : IDisposable
             RestoreTaskSwitcher();
         }
 
-        쩧.쨻(false);
+        CaptureGuard.Apply(false);
         ReleaseProtection();
     }
 
@@ -260,7 +259,7 @@ internal sealed class ExamWindowLockdown : IDisposable
         }
 
         // Ctrl+Alt+Delete is swallowed only when the Linux protection reports that it should be.
-        if (_linuxProtection?.쨽() == true)
+        if (_linuxProtection?.SwallowsCtrlAltDelete() == true)
         {
             e.Handled = true;
         }
@@ -525,8 +524,8 @@ internal sealed class ExamWindowLockdown : IDisposable
              !LinuxDesktopGuard.IsHostProtected();
         if (OperatingSystem.IsWindows())
         {
-            // Windows uses 쨼쩈 for this instead of the timer.
-            쨼쩈.쨻(reduced);
+            // Windows uses ForegroundKeeper for this instead of the timer.
+            ForegroundKeeper.SetActive(reduced);
             SetRunning(_activationTimer, false);
         }
         else
@@ -585,7 +584,7 @@ internal sealed class ExamWindowLockdown : IDisposable
             ExamSessionControl.LockingCommandKeys);
         // Updates an existing hook's mode now; it is set again below because EnableProtection may
         // create the hook.
-        _keyboardHook?.쨻(strict);
+        _keyboardHook?.SetEnabled(strict);
         if (!controls.HasFlag(ExamSessionControl.LockingInput))
         {
             ReleaseProtection();
@@ -593,7 +592,7 @@ internal sealed class ExamWindowLockdown : IDisposable
         }
 
         // Linux protection built for the other strict mode is discarded and rebuilt.
-        if (_linuxProtection is not null && _linuxProtection.쨻() && _linuxProtection.쨼() != strict)
+        if (_linuxProtection is not null && _linuxProtection.IsHeld() && _linuxProtection.IsStrict() != strict)
         {
             _linuxProtection.Dispose();
             _linuxProtection = null;
@@ -603,7 +602,7 @@ internal sealed class ExamWindowLockdown : IDisposable
         {
             if (OperatingSystem.IsLinux() && !strict)
             {
-                쨼쨿.쨻(_window);
+                LinuxKeyboardGrab.DisableInputMethod(_window);
             }
 
             return null;
@@ -611,10 +610,10 @@ internal sealed class ExamWindowLockdown : IDisposable
 
         // Returns a fault message, or null when protection is in place.
         var fault = EnableProtection(strict);
-        _keyboardHook?.쨻(strict);
+        _keyboardHook?.SetEnabled(strict);
         if (OperatingSystem.IsLinux() && !strict)
         {
-            쨼쨿.쨻(_window);
+            LinuxKeyboardGrab.DisableInputMethod(_window);
         }
         return fault;
     }
@@ -651,8 +650,8 @@ internal sealed class ExamWindowLockdown : IDisposable
 
         if (OperatingSystem.IsLinux())
         {
-            return _linuxProtection is { } && _linuxProtection.쨻() &&
-                   _linuxProtection.쨼() == strict && (strict || LinuxDesktopGuard.CheckPrerequisites() is null);
+            return _linuxProtection is { } && _linuxProtection.IsHeld() &&
+                   _linuxProtection.IsStrict() == strict && (strict || LinuxDesktopGuard.CheckPrerequisites() is null);
         }
 
         return false;
@@ -664,7 +663,7 @@ internal sealed class ExamWindowLockdown : IDisposable
         if (OperatingSystem.IsWindows())
         {
             // An existing hook is kept; a null result is reported as a keyboard fault.
-            _keyboardHook ??= 쨼쩉.쨻();
+            _keyboardHook ??= WindowsKeyboardHook.Install();
             return _keyboardHook == null
                 ? StudentFault.KeyboardWindows
                 : null;
@@ -680,7 +679,7 @@ internal sealed class ExamWindowLockdown : IDisposable
         }
 
         return OperatingSystem.IsLinux()
-            ? 쨼쨿.쨻(_window, ref _linuxProtection, strict)
+            ? LinuxKeyboardGrab.Acquire(_window, ref _linuxProtection, strict)
             : StudentFault.OsCannotLock;
     }
 
@@ -699,7 +698,7 @@ internal sealed class ExamWindowLockdown : IDisposable
         {
             if (OperatingSystem.IsWindows())
             {
-                쨼쩈.쨻();
+                ForegroundKeeper.Reassert();
             }
             else if (OperatingSystem.IsMacOS())
             {
@@ -765,7 +764,7 @@ internal sealed class ExamWindowLockdown : IDisposable
     {
         try
         {
-            쨼쩆.쨻();
+            TaskManagerPolicy.Restore();
         }
         finally
         {

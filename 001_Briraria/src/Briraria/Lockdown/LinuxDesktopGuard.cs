@@ -1,4 +1,4 @@
-using 쨼;
+using Briraria.Desktop.Platform;
 using Briraria.Host.Contracts;
 using System;
 using System.Diagnostics;

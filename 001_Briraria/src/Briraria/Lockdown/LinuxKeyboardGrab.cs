@@ -2,18 +2,17 @@ using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Avalonia.Input;
 using Avalonia.Threading;
-using Briraria.Desktop.Platform;
 using Briraria.Host.Contracts;
 using Briraria.Lockdown;
 
-namespace 쨼;
+namespace Briraria.Desktop.Platform;
 
 /// <summary>
 /// The Linux keyboard lock: an X11 keyboard grab on the exam window, held on a connection of its
 /// own whose key events are replayed to the window, with the holder and the suspended input-method
 /// state kept in <see cref="LinuxKeyboardLease"/>. strict is the allow-input-method mode.
 /// </summary>
-internal sealed class 쨼쨿 : IDisposable
+internal sealed class LinuxKeyboardGrab : IDisposable
 {
     private const int GrabModeAsync = 1;
     private const int GrabSuccess = 0;
@@ -29,23 +28,23 @@ internal sealed class 쨼쨿 : IDisposable
     private readonly bool _strict;
     private int _held = 1;
 
-    private 쨼쨿(bool strict)
+    private LinuxKeyboardGrab(bool strict)
     {
         _strict = strict;
     }
 
-    public bool 쨻() => Volatile.Read(ref _held) == 1 && LinuxKeyboardLease.ActiveGrab;
+    public bool IsHeld() => Volatile.Read(ref _held) == 1 && LinuxKeyboardLease.ActiveGrab;
 
-    public bool 쨼() => _strict;
+    public bool IsStrict() => _strict;
 
     /// <summary>Ctrl+Alt+Delete reaches the window only through the grab, so it is swallowed while held.</summary>
-    public bool 쨽() => 쨻();
+    public bool SwallowsCtrlAltDelete() => IsHeld();
 
     /// <summary>
     /// Without input methods: turns the window's input method off, remembering it for Dispose, and
     /// raises the window with the focus proxy.
     /// </summary>
-    public static void 쨻(Window window)
+    public static void DisableInputMethod(Window window)
     {
         if (InputMethod.GetIsInputMethodEnabled(window))
         {
@@ -56,7 +55,7 @@ internal sealed class 쨼쨿 : IDisposable
         LinuxFocusProxy.Apply(window);
     }
 
-    public static string? 쨻(Window window, ref 쨼쨿? protection, bool strict)
+    public static string? Acquire(Window window, ref LinuxKeyboardGrab? protection, bool strict)
     {
         if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable("DISPLAY")))
         {
@@ -96,7 +95,7 @@ internal sealed class 쨼쨿 : IDisposable
             StartPump(display);
         }
 
-        protection = new 쨼쨿(strict);
+        protection = new LinuxKeyboardGrab(strict);
         // Without input methods the desktop tools must be there too, so that their fault is shown.
         return strict ? null : LinuxDesktopGuard.CheckPrerequisites();
     }

@@ -3,19 +3,19 @@ using System.Runtime.InteropServices;
 using Avalonia.Controls;
 using Briraria.Shell.Host;
 
-namespace 쨻
+namespace Briraria
 {
     /// <summary>
     /// Start-up: Xlib is used from several threads (key grab, focus proxy, selection shield), so it
     /// is put in thread-safe mode before the first connection opens. On macOS the program's imports
     /// from the CoreAudio and AudioToolbox frameworks are pointed at the frameworks' own paths.
     /// </summary>
-    internal static class 쩡
+    internal static class PlatformStartup
     {
-        public static void 쨻()
+        public static void Prepare()
         {
             if (OperatingSystem.IsMacOS())
-                NativeLibrary.SetDllImportResolver(typeof(쩡).Assembly, ResolveFramework);
+                NativeLibrary.SetDllImportResolver(typeof(PlatformStartup).Assembly, ResolveFramework);
             if (!OperatingSystem.IsLinux()) return;
             try
             {
@@ -44,7 +44,7 @@ namespace 쨻
     /// Keeps a window out of screenshots and screen recording: per window on Windows
     /// (display affinity) and macOS (sharing type), and through the Print-key grab on Linux.
     /// </summary>
-    internal static class 쩧
+    internal static class CaptureGuard
     {
         private const uint WdaNone = 0x0;
         private const uint WdaExcludeFromCapture = 0x11;
@@ -52,7 +52,7 @@ namespace 쨻
         /// <summary>
         /// Returns whether the window's capture state now is what was asked.
         /// </summary>
-        public static bool 쨻(Window window, bool on)
+        public static bool Apply(Window window, bool on)
         {
             var handle = window.TryGetPlatformHandle()?.Handle ?? 0;
             if (handle == 0) return false;
@@ -77,7 +77,7 @@ namespace 쨻
         /// <summary>
         /// The part that needs no window: the screenshot keys on Linux.
         /// </summary>
-        public static void 쨻(bool on)
+        public static void Apply(bool on)
         {
             if (on) PrintKeyGrab.TryArm();
             else PrintKeyGrab.ReleaseIfArmed();
@@ -96,27 +96,27 @@ namespace 쨻
     /// <summary>
     /// Notes when a window could not be kept out of capture as asked.
     /// </summary>
-    internal static class 쩥
+    internal static class CaptureWarning
     {
-        public static void 쨻(bool applied)
+        public static void Note(bool applied)
         {
             if (!applied) Trace.TraceWarning("The exam window's capture state could not be set.");
         }
     }
 }
 
-namespace 쨼
+namespace Briraria.Desktop.Platform
 {
     /// <summary>
     /// Windows: keeps the exam window in the foreground while on, bringing it back every 100 ms,
     /// and brings it back once on request.
     /// </summary>
-    internal static class 쨼쩈
+    internal static class ForegroundKeeper
     {
         private static volatile bool s_on;
         private static Timer? s_timer;
 
-        public static void 쨻(bool on)
+        public static void SetActive(bool on)
         {
             s_on = on;
             if (!on)
@@ -126,11 +126,11 @@ namespace 쨼
             }
             else if (OperatingSystem.IsWindows())
             {
-                s_timer ??= new Timer(_ => 쨻(), null, 0, 100);
+                s_timer ??= new Timer(_ => Reassert(), null, 0, 100);
             }
         }
 
-        public static void 쨻()
+        public static void Reassert()
         {
             if (!s_on || !OperatingSystem.IsWindows()) return;
             // Runs every 100 ms while on, so the process object is let go each time.
@@ -150,7 +150,7 @@ namespace 쨼
     /// Windows: the policy of what may be opened while the exam runs. Task Manager is turned off
     /// through the user's system policy, and the previous value is put back at shutdown.
     /// </summary>
-    internal static class 쨼쩆
+    internal static class TaskManagerPolicy
     {
         private const string PolicyKey = @"Software\Microsoft\Windows\CurrentVersion\Policies\System";
         private const string TaskManager = "DisableTaskMgr";
@@ -158,7 +158,7 @@ namespace 쨼
         private static bool s_active;
         private static object? s_previous;
 
-        public static void 쨻(bool locksCommandKeys, bool allowClipboardBroker, bool windowedOnWindows)
+        public static void Apply(bool locksCommandKeys, bool allowClipboardBroker, bool windowedOnWindows)
         {
             if (!OperatingSystem.IsWindows()) return;
             lock (Gate)
@@ -178,7 +178,7 @@ namespace 쨼
             }
         }
 
-        public static void 쨻()
+        public static void Restore()
         {
             if (!OperatingSystem.IsWindows()) return;
             lock (Gate)
