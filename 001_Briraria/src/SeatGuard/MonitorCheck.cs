@@ -45,7 +45,7 @@ namespace SeatGuard
 
             // The larger count wins, so one source undercounting cannot hide an extra display. For
             // example, 1 from the window and 2 native gives 2, which needs attention.
-            int value = global::System.Math.Max(screenCount, nativeCount);
+            int value = Math.Max(screenCount, nativeCount);
             return new MonitorInfo
             {
                 Count = value,
@@ -95,20 +95,20 @@ namespace SeatGuard
 
         private static int CountLinuxMonitors()
         {
-            if (!global::System.IO.Directory.Exists(a.eo.쩇쩂()))
+            if (!Directory.Exists(a.eo.쩇쩂()))
             {
                 return 0;
             }
 
-            global::System.Int32 count = 0;
-            foreach (global::System.String connector in Directory.GetDirectories(a.eo.쩇쩂()))
+            int count = 0;
+            foreach (string connector in Directory.GetDirectories(a.eo.쩇쩂()))
             {
-                global::System.String name = Path.GetFileName(connector);
+                string name = Path.GetFileName(connector);
                 // Only entries whose names contain '-' are counted, and only when their status
                 // file matches the expected text, ignoring case.
                 if (name.Length != 0 && name.Contains('-', StringComparison.Ordinal))
                 {
-                    global::System.String statusPath = Path.Combine(connector, a.eo.쩇쩃());
+                    string statusPath = Path.Combine(connector, a.eo.쩇쩃());
                     if (File.Exists(statusPath) && File.ReadAllText(statusPath).Trim().Equals(a.eo.쩇쩄(), StringComparison.OrdinalIgnoreCase))
                     {
                         count++;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.InteropServices;
 
 namespace SeatGuard
 {
@@ -15,7 +16,7 @@ namespace SeatGuard
         /// Field order, sizes and the 260-character name buffer must match the native
         /// Process32FirstW/NextW entry layout, or the calls fail or read garbage.
         /// </summary>
-        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         private struct ProcessEntry32
         {
             public uint Size;
@@ -36,7 +37,7 @@ namespace SeatGuard
 
             public uint Flags;
 
-            [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValTStr, SizeConst = 260)]
+            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 260)]
             public string ExeFile;
         }
 
@@ -44,7 +45,7 @@ namespace SeatGuard
 
         private const uint AllPids = 1u;
 
-        private static readonly nint InvalidHandle = new global::System.IntPtr(-1);
+        private static readonly nint InvalidHandle = new nint(-1);
 
         /// <summary>
         /// Reset at the start of every GetProcesses call, so it only describes the most recent
@@ -52,22 +53,22 @@ namespace SeatGuard
         /// </summary>
         internal static bool UsedNativeSource { get; private set; }
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "CreateToolhelp32Snapshot", SetLastError = true)]
+        [DllImport("kernel32.dll", EntryPoint = "CreateToolhelp32Snapshot", SetLastError = true)]
         private static extern nint CreateToolhelp32Snapshot(uint flags, uint processId);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "Process32FirstW", SetLastError = true)]
+        [DllImport("kernel32.dll", EntryPoint = "Process32FirstW", SetLastError = true)]
         private static extern bool Process32First(nint snapshot, ref ProcessEntry32 entry);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "Process32NextW", SetLastError = true)]
+        [DllImport("kernel32.dll", EntryPoint = "Process32NextW", SetLastError = true)]
         private static extern bool Process32Next(nint snapshot, ref ProcessEntry32 entry);
 
-        [System.Runtime.InteropServices.DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
+        [DllImport("kernel32.dll", EntryPoint = "CloseHandle", SetLastError = true)]
         private static extern bool CloseHandle(nint handle);
 
-        [System.Runtime.InteropServices.DllImport("libproc", EntryPoint = "proc_listpids")]
+        [DllImport("libproc", EntryPoint = "proc_listpids")]
         private static extern int ProcListPids(uint type, uint typeInfo, int[]? buffer, int bufferSize);
 
-        [System.Runtime.InteropServices.DllImport("libproc", EntryPoint = "proc_name")]
+        [DllImport("libproc", EntryPoint = "proc_name")]
         private static extern int ProcName(int pid, byte[] buffer, uint bufferSize);
 
         public static List<ProcessEntry> GetProcesses(bool includeNames)
@@ -80,29 +81,29 @@ namespace SeatGuard
                 if (OperatingSystem.IsWindows())
                 {
                     // The Windows path always fills names, whatever includeNames says.
-                    List<ProcessEntry> list = GetWindowsProcesses();
-                    if (list.Count > 0)
+                    List<ProcessEntry> windows = GetWindowsProcesses();
+                    if (windows.Count > 0)
                     {
                         UsedNativeSource = true;
-                        return list;
+                        return windows;
                     }
                 }
                 else if (OperatingSystem.IsLinux())
                 {
-                    List<ProcessEntry> list2 = GetLinuxProcesses(includeNames);
-                    if (list2.Count > 0)
+                    List<ProcessEntry> linux = GetLinuxProcesses(includeNames);
+                    if (linux.Count > 0)
                     {
                         UsedNativeSource = true;
-                        return list2;
+                        return linux;
                     }
                 }
                 else if (OperatingSystem.IsMacOS())
                 {
-                    List<ProcessEntry> list3 = GetMacProcesses(includeNames);
-                    if (list3.Count > 0)
+                    List<ProcessEntry> mac = GetMacProcesses(includeNames);
+                    if (mac.Count > 0)
                     {
                         UsedNativeSource = true;
-                        return list3;
+                        return mac;
                     }
                 }
             }
@@ -166,7 +167,7 @@ namespace SeatGuard
                 // Size must be set before Process32First, or the call fails.
                 ProcessEntry32 entry = new ProcessEntry32
                 {
-                    Size = (uint)global::System.Runtime.InteropServices.Marshal.SizeOf<ProcessEntry32>()
+                    Size = (uint)Marshal.SizeOf<ProcessEntry32>()
                 };
                 if (!Process32First(snapshot, ref entry))
                 {
@@ -175,10 +176,10 @@ namespace SeatGuard
 
                 do
                 {
-                    global::System.String name = (string.IsNullOrEmpty(entry.ExeFile) ? a.eo.쩢() : global::System.IO.Path.GetFileNameWithoutExtension(entry.ExeFile));
+                    string name = (string.IsNullOrEmpty(entry.ExeFile) ? a.eo.쩢() : Path.GetFileNameWithoutExtension(entry.ExeFile));
                     list.Add(new ProcessEntry((int)entry.ProcessId, name));
                     // Size is restored before each Process32Next call.
-                    entry.Size = (uint)global::System.Runtime.InteropServices.Marshal.SizeOf<ProcessEntry32>();
+                    entry.Size = (uint)Marshal.SizeOf<ProcessEntry32>();
                 }
                 while (Process32Next(snapshot, ref entry));
             }
@@ -194,11 +195,11 @@ namespace SeatGuard
         private static List<ProcessEntry> GetLinuxProcesses(bool includeNames)
         {
             List<ProcessEntry> list = new List<ProcessEntry>();
-            foreach (global::System.String directory in global::System.IO.Directory.EnumerateDirectories(a.eo.쩇쩀()))
+            foreach (string directory in Directory.EnumerateDirectories(a.eo.쩇쩀()))
             {
                 // Only entries whose names parse as positive integers are taken as process ids.
                 // Other entries are skipped.
-                if (int.TryParse(global::System.IO.Path.GetFileName(directory), out global::System.Int32 pid) && pid > 0)
+                if (int.TryParse(Path.GetFileName(directory), out int pid) && pid > 0)
                 {
                     list.Add(new ProcessEntry(pid, includeNames ? ReadLinuxProcessName(pid) : a.eo.쩢()));
                 }
@@ -211,7 +212,7 @@ namespace SeatGuard
         {
             try
             {
-                global::System.String name = global::System.IO.File.ReadAllText($"{a.eo.쩄쩪()}{pid}{a.eo.쩇쩁()}").Trim();
+                string name = File.ReadAllText($"{a.eo.쩄쩪()}{pid}{a.eo.쩇쩁()}").Trim();
                 return (name.Length == 0) ? a.eo.쩢() : name;
             }
             catch (Exception)
@@ -235,7 +236,7 @@ namespace SeatGuard
             // Adds 16 spare slots for processes started between the two calls. For example, 4000
             // bytes gives 1000 + 16 = 1016 ints (4064 bytes).
             int count = bytes / 4 + 16;
-            int[] array = new global::System.Int32[count];
+            int[] array = new int[count];
             bytes = ProcListPids(1u, 0u, array, array.Length * 4);
             if (bytes <= 0)
             {
@@ -244,7 +245,7 @@ namespace SeatGuard
 
             // The second call's byte count decides how many slots were filled, capped at the array
             // length.
-            count = global::System.Math.Min(array.Length, bytes / 4);
+            count = Math.Min(array.Length, bytes / 4);
             List<ProcessEntry> list = new List<ProcessEntry>(count);
             for (int i = 0; i < count; i++)
             {
@@ -260,7 +261,7 @@ namespace SeatGuard
 
         private static string ReadMacProcessName(int pid)
         {
-            global::System.Byte[] buffer = new global::System.Byte[256];
+            byte[] buffer = new byte[256];
             int written = ProcName(pid, buffer, (uint)buffer.Length);
             if (written <= 0)
             {
@@ -269,18 +270,18 @@ namespace SeatGuard
 
             // Clamped so a reported length larger than the buffer cannot read past it. Trailing
             // NULs are trimmed after decoding.
-            int length = global::System.Math.Min(written, buffer.Length);
-            return global::System.Text.Encoding.UTF8.GetString(buffer, 0, length).TrimEnd('\0').Trim();
+            int length = Math.Min(written, buffer.Length);
+            return System.Text.Encoding.UTF8.GetString(buffer, 0, length).TrimEnd('\0').Trim();
         }
 
         private static List<ProcessEntry> GetManagedProcesses(bool includeNames)
         {
             List<ProcessEntry> list = new List<ProcessEntry>();
-            foreach (global::System.Diagnostics.Process process in global::System.Diagnostics.Process.GetProcesses())
+            foreach (System.Diagnostics.Process process in System.Diagnostics.Process.GetProcesses())
             {
                 try
                 {
-                    global::System.String text = a.eo.쩢();
+                    string text = a.eo.쩢();
                     if (includeNames)
                     {
                         try

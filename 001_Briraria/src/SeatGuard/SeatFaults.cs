@@ -21,7 +21,7 @@ namespace SeatGuard
         {
             get
             {
-                string fault = global::Briraria.Host.Contracts.StudentFault.BreachSwitch;
+                string fault = StudentFault.BreachSwitch;
                 return fault;
             }
         }
@@ -31,19 +31,19 @@ namespace SeatGuard
         /// </summary>
         public static void Note(string? note)
         {
-            global::Briraria.Host.Contracts.SeatNote.Note(note);
+            SeatNote.Note(note);
         }
 
         public static void ClearNote()
         {
-            global::Briraria.Host.Contracts.SeatNote.Clear();
+            SeatNote.Clear();
         }
 
         public static string? CurrentNote
         {
             get
             {
-                return global::Briraria.Host.Contracts.SeatNote.Current;
+                return SeatNote.Current;
             }
         }
     }

@@ -57,13 +57,13 @@ internal static class PrimaryIpv6AddressResolver
         List<InterfaceSnapshot> snapshots = new();
         foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
         {
-            if (PrimaryIpv6AddressResolver.TryCreateSnapshot(networkInterface, linkState, out InterfaceSnapshot snapshot))
+            if (TryCreateSnapshot(networkInterface, linkState, out InterfaceSnapshot snapshot))
             {
                 snapshots.Add(snapshot);
             }
         }
 
-        return PrimaryIpv6AddressResolver.Select(snapshots, GetDefaultRouteSources());
+        return Select(snapshots, GetDefaultRouteSources());
     }
 
     /// <summary>
@@ -77,18 +77,18 @@ internal static class PrimaryIpv6AddressResolver
 
         foreach (InterfaceSnapshot item in interfaces)
         {
-            if (!PrimaryIpv6AddressResolver.IsEligible(item) || !PrimaryIpv6AddressResolver.TryFormatMac(item.Mac(), out string interfaceMac))
+            if (!IsEligible(item) || !TryFormatMac(item.Mac(), out string interfaceMac))
             {
                 continue;
             }
 
-            string address = PrimaryIpv6AddressResolver.SelectAddress(item.Candidates(), item.Mac(), out int score);
+            string address = SelectAddress(item.Candidates(), item.Mac(), out int score);
             // Weights are layered so each factor only breaks ties of the ones above it. Having an
             // address adds 10,000,000, owning the default-route source adds 5,000,000 and having a
             // gateway adds 1,000,000. The address score times 1000 is at most 475,000, and the
             // type score is at most 80. For example, a wired adapter with all of these and a best
             // address scoring 475 totals 16,475,080.
-            long interfaceScore = PrimaryIpv6AddressResolver.ComputeInterfaceScore(item, defaultRouteSources, address.Length > 0, score);
+            long interfaceScore = ComputeInterfaceScore(item, defaultRouteSources, address.Length > 0, score);
             // The comparison is strict, so on a tie the interface enumerated first is kept. If no
             // interface is eligible, both returned strings stay empty.
             if (interfaceScore <= bestScore)
@@ -106,17 +106,17 @@ internal static class PrimaryIpv6AddressResolver
 
     private static bool TryCreateSnapshot(NetworkInterface networkInterface, Dictionary<string, LinkAddressFlags> linkState, out InterfaceSnapshot snapshot)
     {
-        snapshot = default(InterfaceSnapshot);
+        snapshot = default;
 
         try
         {
-            IPInterfaceProperties iPProperties = networkInterface.GetIPProperties();
-            var list = new List<IPAddress>();
-            var list2 = new List<Ipv6Candidate>();
+            IPInterfaceProperties properties = networkInterface.GetIPProperties();
+            var addresses = new List<IPAddress>();
+            var candidates = new List<Ipv6Candidate>();
 
-            foreach (UnicastIPAddressInformation unicast in iPProperties.UnicastAddresses)
+            foreach (UnicastIPAddressInformation unicast in properties.UnicastAddresses)
             {
-                System.Net.IPAddress address = unicast.Address;
+                IPAddress address = unicast.Address;
                 if (address == null)
                 {
                     continue;
@@ -124,16 +124,16 @@ internal static class PrimaryIpv6AddressResolver
 
                 // Addresses of every family are kept for matching default-route sources, including
                 // the IPv4 probe. Only IPv6 addresses become candidates.
-                list.Add(address);
+                addresses.Add(address);
                 if (address.AddressFamily != AddressFamily.InterNetworkV6)
                 {
                     continue;
                 }
 
-                PrimaryIpv6AddressResolver.ReadWindowsFlags(unicast, out bool isTemporary, out bool isDeprecated, out bool isUnusable);
+                ReadWindowsFlags(unicast, out bool isTemporary, out bool isDeprecated, out bool isUnusable);
                 // The key must match what ReadLinuxFlags builds: interface name, the same
                 // separator, then the 16 address bytes as uppercase hex.
-                string key = PrimaryIpv6AddressResolver.CreateFlagsKey(networkInterface.Name, address);
+                string key = CreateFlagsKey(networkInterface.Name, address);
                 // Kernel flags replace the Windows-derived ones. Off Windows, ReadWindowsFlags
                 // leaves all three false.
                 if (linkState.TryGetValue(key, out LinkAddressFlags value))
@@ -143,11 +143,11 @@ internal static class PrimaryIpv6AddressResolver
                     isUnusable = value.IsUnusable;
                 }
 
-                list2.Add(new Ipv6Candidate(address, isTemporary, isDeprecated, isUnusable));
+                candidates.Add(new Ipv6Candidate(address, isTemporary, isDeprecated, isUnusable));
             }
 
             // A missing physical address becomes an empty array, which TryFormatMac later rejects.
-            snapshot = new InterfaceSnapshot(networkInterface.Name, networkInterface.Description, networkInterface.NetworkInterfaceType, networkInterface.OperationalStatus, networkInterface.GetPhysicalAddress()?.GetAddressBytes() ?? Array.Empty<byte>(), PrimaryIpv6AddressResolver.HasDefaultGateway(iPProperties), list, list2);
+            snapshot = new InterfaceSnapshot(networkInterface.Name, networkInterface.Description, networkInterface.NetworkInterfaceType, networkInterface.OperationalStatus, networkInterface.GetPhysicalAddress()?.GetAddressBytes() ?? Array.Empty<byte>(), HasDefaultGateway(properties), addresses, candidates);
             return true;
         }
         catch (Exception ex) when (ex is NetworkInformationException || ex is PlatformNotSupportedException || ex is IOException || ex is UnauthorizedAccessException)
@@ -186,7 +186,7 @@ internal static class PrimaryIpv6AddressResolver
 
         // Name and description are checked separately, so either one looking virtual excludes the
         // adapter.
-        if (PrimaryIpv6AddressResolver.IsVirtualName(snapshot.Name()) || PrimaryIpv6AddressResolver.IsVirtualName(snapshot.Description()))
+        if (IsVirtualName(snapshot.Name()) || IsVirtualName(snapshot.Description()))
         {
             return false;
         }
@@ -203,33 +203,32 @@ internal static class PrimaryIpv6AddressResolver
 
         // Trimming keeps leading whitespace from defeating the prefix test.
         string trimmed = name.Trim();
-        return PrimaryIpv6AddressResolver.HasVirtualPrefix(trimmed) || PrimaryIpv6AddressResolver.HasVirtualFragment(trimmed);
+        return HasVirtualPrefix(trimmed) || HasVirtualFragment(trimmed);
     }
 
     private static bool HasVirtualPrefix(string name)
     {
-        string[] array = VirtualNamePrefixes;
-        foreach (string text in array)
+        foreach (string prefix in VirtualNamePrefixes)
         {
-            if (!name.StartsWith(text, StringComparison.OrdinalIgnoreCase))
+            if (!name.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             {
                 continue;
             }
 
             // A prefix ending in '-' matches whatever follows it.
-            if (text.EndsWith('-'))
+            if (prefix.EndsWith('-'))
             {
                 return true;
             }
 
             // Otherwise the prefix must be the whole name or be followed by a digit, '-' or '_'.
             // For a prefix "ab", the names "ab", "ab0" and "ab_x" match, but "abc" does not.
-            if (text.Length == name.Length)
+            if (prefix.Length == name.Length)
             {
                 return true;
             }
 
-            char next = name[text.Length];
+            char next = name[prefix.Length];
             bool isBoundary = char.IsDigit(next);
             if (!isBoundary)
             {
@@ -257,10 +256,9 @@ internal static class PrimaryIpv6AddressResolver
 
     private static bool HasVirtualFragment(string name)
     {
-        string[] array = VirtualNameFragments;
-        foreach (string value in array)
+        foreach (string fragment in VirtualNameFragments)
         {
-            if (name.Contains(value, StringComparison.OrdinalIgnoreCase))
+            if (name.Contains(fragment, StringComparison.OrdinalIgnoreCase))
             {
                 return true;
             }
@@ -271,24 +269,24 @@ internal static class PrimaryIpv6AddressResolver
 
     private static long ComputeInterfaceScore(InterfaceSnapshot snapshot, IReadOnlyList<IPAddress> defaultRouteSources, bool hasAddress, int addressScore)
     {
-        long num = 0L;
-        if (PrimaryIpv6AddressResolver.OwnsDefaultRouteSource(snapshot, defaultRouteSources))
+        long score = 0L;
+        if (OwnsDefaultRouteSource(snapshot, defaultRouteSources))
         {
-            num += 5000000L;
+            score += 5000000L;
         }
 
         if (snapshot.HasGateway())
         {
-            num += 1000000L;
+            score += 1000000L;
         }
 
         if (hasAddress)
         {
-            num += 10000000L;
-            num += addressScore * 1000L;
+            score += 10000000L;
+            score += addressScore * 1000L;
         }
 
-        return num + PrimaryIpv6AddressResolver.GetInterfaceTypeScore(snapshot.Type());
+        return score + GetInterfaceTypeScore(snapshot.Type());
     }
 
     private static bool OwnsDefaultRouteSource(InterfaceSnapshot snapshot, IReadOnlyList<IPAddress> defaultRouteSources)
@@ -297,7 +295,7 @@ internal static class PrimaryIpv6AddressResolver
         {
             foreach (IPAddress address in snapshot.Addresses())
             {
-                if (PrimaryIpv6AddressResolver.AddressesEqual(address, source))
+                if (AddressesEqual(address, source))
                 {
                     return true;
                 }
@@ -331,9 +329,9 @@ internal static class PrimaryIpv6AddressResolver
 
         foreach (Ipv6Candidate item in candidates)
         {
-            if (!item.IsUnusable() && PrimaryIpv6AddressResolver.TryScoreAddress(item, macBytes, out int score))
+            if (!item.IsUnusable() && TryScoreAddress(item, macBytes, out int score))
             {
-                string text = PrimaryIpv6AddressResolver.NormalizeAddress(item.Address());
+                string text = NormalizeAddress(item.Address());
                 // The score must be strictly greater than the best so far, which starts at 0, so
                 // equal scores keep the earlier candidate. If nothing qualifies, the result is
                 // empty and the score is 0.
@@ -351,10 +349,10 @@ internal static class PrimaryIpv6AddressResolver
     private static bool TryScoreAddress(Ipv6Candidate candidate, byte[] macBytes, out int score)
     {
         score = 0;
-        System.Net.IPAddress address = candidate.Address();
+        IPAddress address = candidate.Address();
         // Site-local (fec0::/10), IPv4-mapped, multicast, loopback and unspecified addresses are
         // never candidates.
-        if (address.AddressFamily != AddressFamily.InterNetworkV6 || System.Net.IPAddress.IsLoopback(address) || address.IsIPv6Multicast || address.IsIPv6SiteLocal || address.Equals(System.Net.IPAddress.IPv6Any) || address.IsIPv4MappedToIPv6)
+        if (address.AddressFamily != AddressFamily.InterNetworkV6 || IPAddress.IsLoopback(address) || address.IsIPv6Multicast || address.IsIPv6SiteLocal || address.Equals(IPAddress.IPv6Any) || address.IsIPv4MappedToIPv6)
         {
             return false;
         }
@@ -362,13 +360,12 @@ internal static class PrimaryIpv6AddressResolver
         // Scope sets the base and the bonuses add at most 75. This is less than the 100-point gap
         // between scopes, so a link-local address (at most 275) never beats a unique-local one,
         // and unique-local (at most 375) never beats global.
-        int num = PrimaryIpv6AddressResolver.GetScopeScore(address);
-        if (num == 0)
+        score = GetScopeScore(address);
+        if (score == 0)
         {
             return false;
         }
 
-        score = num;
         if (!candidate.IsTemporary())
         {
             score += 50;
@@ -379,7 +376,7 @@ internal static class PrimaryIpv6AddressResolver
             score += 20;
         }
 
-        if (PrimaryIpv6AddressResolver.IsEui64FromMac(address, macBytes))
+        if (IsEui64FromMac(address, macBytes))
         {
             score += 5;
         }
@@ -387,7 +384,7 @@ internal static class PrimaryIpv6AddressResolver
         return true;
     }
 
-    private static int GetScopeScore(System.Net.IPAddress address)
+    private static int GetScopeScore(IPAddress address)
     {
         if (address.IsIPv6LinkLocal)
         {
@@ -400,9 +397,9 @@ internal static class PrimaryIpv6AddressResolver
             return 0;
         }
 
-        byte b = addressBytes[0];
+        byte first = addressBytes[0];
         // A first byte of 0x20 to 0x3F is the 2000::/3 global unicast range.
-        if (b >= 0x20 && b <= 0x3F)
+        if (first >= 0x20 && first <= 0x3F)
         {
             return 400;
         }
@@ -417,21 +414,21 @@ internal static class PrimaryIpv6AddressResolver
         return 0;
     }
 
-    private static string NormalizeAddress(System.Net.IPAddress address)
+    private static string NormalizeAddress(IPAddress address)
     {
         // Rebuilding from the bytes drops any scope ID, so no "%zone" suffix reaches the output.
         // The '%' cut below only guards the string further.
         string text = new IPAddress(address.GetAddressBytes()).ToString();
-        int num = text.IndexOf('%');
-        if (num >= 0)
+        int zone = text.IndexOf('%');
+        if (zone >= 0)
         {
-            text = text.Substring(0, num);
+            text = text.Substring(0, zone);
         }
 
         text = text.Trim();
         // 45 characters is the longest textual IPv6 form, the one with an embedded IPv4 tail. The
         // reparse makes sure only a valid IPv6 string is returned.
-        if (text.Length > 45 || text.Length == 0 || !System.Net.IPAddress.TryParse(text, out System.Net.IPAddress result) || result.AddressFamily != AddressFamily.InterNetworkV6)
+        if (text.Length > 45 || text.Length == 0 || !IPAddress.TryParse(text, out IPAddress result) || result.AddressFamily != AddressFamily.InterNetworkV6)
         {
             return string.Empty;
         }
@@ -439,7 +436,7 @@ internal static class PrimaryIpv6AddressResolver
         return text;
     }
 
-    private static bool IsEui64FromMac(System.Net.IPAddress address, byte[] macBytes)
+    private static bool IsEui64FromMac(IPAddress address, byte[] macBytes)
     {
         if (macBytes.Length != 6)
         {
@@ -455,8 +452,8 @@ internal static class PrimaryIpv6AddressResolver
         // Modified EUI-64 flips the universal/local bit of the first MAC byte and puts FF FE
         // between the two MAC halves. For example, MAC 00-11-22-33-44-55 gives the interface ID
         // 0211:22ff:fe33:4455.
-        byte b = (byte)(macBytes[0] ^ 2u);
-        return addressBytes[8] == b && addressBytes[9] == macBytes[1] && addressBytes[10] == macBytes[2] && addressBytes[11] == 0xFF && addressBytes[12] == 0xFE && addressBytes[13] == macBytes[3] && addressBytes[14] == macBytes[4] && addressBytes[15] == macBytes[5];
+        byte flipped = (byte)(macBytes[0] ^ 2u);
+        return addressBytes[8] == flipped && addressBytes[9] == macBytes[1] && addressBytes[10] == macBytes[2] && addressBytes[11] == 0xFF && addressBytes[12] == 0xFE && addressBytes[13] == macBytes[3] && addressBytes[14] == macBytes[4] && addressBytes[15] == macBytes[5];
     }
 
     private static bool TryFormatMac(byte[] bytes, out string text)
@@ -464,12 +461,12 @@ internal static class PrimaryIpv6AddressResolver
         text = string.Empty;
         // This rejects all-zero and all-0xFF addresses and any address with the group (multicast)
         // bit set in the first byte.
-        if (bytes == null || bytes.Length != 6 || System.Linq.Enumerable.All(bytes, (byte value) => value == 0) || System.Linq.Enumerable.All(bytes, (byte value) => value == byte.MaxValue) || ((bytes[0] & 1) != 0))
+        if (bytes == null || bytes.Length != 6 || bytes.All(value => value == 0) || bytes.All(value => value == byte.MaxValue) || ((bytes[0] & 1) != 0))
         {
             return false;
         }
 
-        text = string.Join(a.eo.쨾쩇(), System.Linq.Enumerable.Select(bytes, (byte value) => value.ToString(a.eo.쩎쩛(), CultureInfo.InvariantCulture)));
+        text = string.Join(a.eo.쨾쩇(), bytes.Select(value => value.ToString(a.eo.쩎쩛(), CultureInfo.InvariantCulture)));
         return true;
     }
 
@@ -477,9 +474,9 @@ internal static class PrimaryIpv6AddressResolver
     {
         foreach (GatewayIPAddressInformation item in properties.GatewayAddresses)
         {
-            System.Net.IPAddress gateway = item?.Address;
+            IPAddress gateway = item?.Address;
             // Unspecified, loopback and broadcast entries do not count as a usable gateway.
-            if (gateway != null && !System.Net.IPAddress.IsLoopback(gateway) && !gateway.Equals(System.Net.IPAddress.Any) && !gateway.Equals(System.Net.IPAddress.IPv6Any) && !gateway.Equals(System.Net.IPAddress.None))
+            if (gateway != null && !IPAddress.IsLoopback(gateway) && !gateway.Equals(IPAddress.Any) && !gateway.Equals(IPAddress.IPv6Any) && !gateway.Equals(IPAddress.None))
             {
                 return true;
             }
@@ -488,7 +485,7 @@ internal static class PrimaryIpv6AddressResolver
         return false;
     }
 
-    private static void ReadWindowsFlags(System.Net.NetworkInformation.UnicastIPAddressInformation address, out bool isTemporary, out bool isDeprecated, out bool isUnusable)
+    private static void ReadWindowsFlags(UnicastIPAddressInformation address, out bool isTemporary, out bool isDeprecated, out bool isUnusable)
     {
         isTemporary = false;
         isDeprecated = false;
@@ -529,17 +526,17 @@ internal static class PrimaryIpv6AddressResolver
                 break;
             }
         }
-        catch (Exception ex2) when (ex2 is PlatformNotSupportedException || ex2 is NetworkInformationException)
+        catch (Exception ex) when (ex is PlatformNotSupportedException || ex is NetworkInformationException)
         {
         }
     }
 
     private static List<IPAddress> GetDefaultRouteSources()
     {
-        var list = new List<IPAddress>(2);
-        ProbeDefaultRouteSource(list, AddressFamily.InterNetwork, IPAddress.Parse(a.eo.쩌쩀()));
-        ProbeDefaultRouteSource(list, AddressFamily.InterNetworkV6, IPAddress.Parse(a.eo.쩌쩁()));
-        return list;
+        var sources = new List<IPAddress>(2);
+        ProbeDefaultRouteSource(sources, AddressFamily.InterNetwork, IPAddress.Parse(a.eo.쩌쩀()));
+        ProbeDefaultRouteSource(sources, AddressFamily.InterNetworkV6, IPAddress.Parse(a.eo.쩌쩁()));
+        return sources;
     }
 
     private static void ProbeDefaultRouteSource(List<IPAddress> sources, AddressFamily addressFamily, IPAddress target)
@@ -552,14 +549,14 @@ internal static class PrimaryIpv6AddressResolver
             socket.Connect(new IPEndPoint(target, 9));
             // Link-local, loopback and unspecified results cannot identify the default-route
             // adapter, so they are dropped.
-            if (socket.LocalEndPoint is not IPEndPoint { } iPEndPoint || System.Net.IPAddress.IsLoopback(iPEndPoint.Address) || iPEndPoint.Address.IsIPv6LinkLocal || iPEndPoint.Address.Equals(System.Net.IPAddress.Any) || iPEndPoint.Address.Equals(System.Net.IPAddress.IPv6Any))
+            if (socket.LocalEndPoint is not IPEndPoint { } endPoint || IPAddress.IsLoopback(endPoint.Address) || endPoint.Address.IsIPv6LinkLocal || endPoint.Address.Equals(IPAddress.Any) || endPoint.Address.Equals(IPAddress.IPv6Any))
             {
                 return;
             }
 
-            sources.Add(iPEndPoint.Address);
+            sources.Add(endPoint.Address);
         }
-        catch (Exception ex) when (ex is System.Net.Sockets.SocketException || ex is InvalidOperationException || ex is ArgumentException || ex is PlatformNotSupportedException)
+        catch (Exception ex) when (ex is SocketException || ex is InvalidOperationException || ex is ArgumentException || ex is PlatformNotSupportedException)
         {
         }
     }
@@ -582,7 +579,7 @@ internal static class PrimaryIpv6AddressResolver
         {
             foreach (string line in File.ReadLines(path))
             {
-                string[] source = line.Split(new char[2]
+                string[] fields = line.Split(new char[2]
                 {
                     ' ',
                     '\t'
@@ -590,12 +587,12 @@ internal static class PrimaryIpv6AddressResolver
                 // Lines with fewer than six fields, an address field that is not 32 hex digits, or
                 // a non-hex flags field are skipped. Field 0 is the address, field 4 the flags and
                 // field 5 the interface name.
-                if (source.Length < 6 || source[0].Length != 32 || !int.TryParse(source[4], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int flags))
+                if (fields.Length < 6 || fields[0].Length != 32 || !int.TryParse(fields[4], NumberStyles.HexNumber, CultureInfo.InvariantCulture, out int flags))
                 {
                     continue;
                 }
 
-                string key = source[5] + a.eo.쩌쩃() + source[0].ToUpperInvariant();
+                string key = fields[5] + a.eo.쩌쩃() + fields[0].ToUpperInvariant();
                 // Tentative and DAD-failed addresses are both treated as unusable. A later line
                 // with the same key overwrites an earlier one.
                 dictionary[key] = new LinkAddressFlags((flags & IfaFlagTemporary) != 0, (flags & IfaFlagDeprecated) != 0, (flags & (IfaFlagDadFailed | IfaFlagTentative)) != 0);
@@ -608,22 +605,22 @@ internal static class PrimaryIpv6AddressResolver
         return dictionary;
     }
 
-    private static string CreateFlagsKey(string interfaceName, System.Net.IPAddress address)
+    private static string CreateFlagsKey(string interfaceName, IPAddress address)
     {
         return interfaceName + a.eo.쩌쩃() + Convert.ToHexString(address.GetAddressBytes());
     }
 
-    private static bool AddressesEqual(System.Net.IPAddress left, System.Net.IPAddress right)
+    private static bool AddressesEqual(IPAddress left, IPAddress right)
     {
         if (left.AddressFamily != right.AddressFamily)
         {
             return false;
         }
 
-        byte[] addressBytes = left.GetAddressBytes();
-        byte[] addressBytes2 = right.GetAddressBytes();
+        byte[] leftBytes = left.GetAddressBytes();
+        byte[] rightBytes = right.GetAddressBytes();
         // Only the bytes are compared, so a scope ID on one side does not prevent a match.
-        return addressBytes.AsSpan().SequenceEqual(addressBytes2);
+        return leftBytes.AsSpan().SequenceEqual(rightBytes);
     }
 
     private readonly record struct LinkAddressFlags(bool IsTemporary, bool IsDeprecated, bool IsUnusable);
