@@ -48,7 +48,7 @@ namespace Briraria.Desktop.Platform
 
         private const uint WmQuit = 18u;
 
-        private static readonly WindowsKeyboardHook.ModifierTracker s_tracker = new WindowsKeyboardHook.ModifierTracker();
+        private static readonly ModifierTracker s_tracker = new ModifierTracker();
 
         private static readonly object s_sync = new object();
 
@@ -70,13 +70,13 @@ namespace Briraria.Desktop.Platform
         /// Keeps the delegate reachable while native code holds a pointer to it. Stop calls
         /// GC.KeepAlive on it for the same reason.
         /// </summary>
-        private readonly WindowsKeyboardHook.HookProcedure _callback;
+        private readonly HookProcedure _callback;
 
         private readonly uint _threadId;
 
         private readonly Thread _thread;
 
-        private WindowsKeyboardHook(nint hookHandle, WindowsKeyboardHook.HookProcedure callback, uint threadId, Thread thread)
+        private WindowsKeyboardHook(nint hookHandle, HookProcedure callback, uint threadId, Thread thread)
         {
             _hookHandle = hookHandle;
             _callback = callback;
@@ -100,12 +100,12 @@ namespace Briraria.Desktop.Platform
             ManualResetEventSlim ready = new ManualResetEventSlim(initialState: false);
             // A shared reference object, so this thread can still see the abandon flag after the
             // caller has returned.
-            WindowsKeyboardHook.StartState state = new WindowsKeyboardHook.StartState();
+            StartState state = new StartState();
             WindowsKeyboardHook? created = null;
             new Thread(() =>
             {
                 s_tracker.Reset();
-                WindowsKeyboardHook.HookProcedure callback = new WindowsKeyboardHook.HookProcedure(HookCallback);
+                HookProcedure callback = new HookProcedure(HookCallback);
                 // A global low-level hook (no module, thread 0) is called on this installing
                 // thread, so the message loop below must keep running for keys to reach
                 // HookCallback.
@@ -172,7 +172,7 @@ namespace Briraria.Desktop.Platform
 
         public void Dispose()
         {
-            WindowsKeyboardHook.Release(this);
+            Release(this);
         }
 
         /// <summary>
@@ -343,7 +343,7 @@ namespace Briraria.Desktop.Platform
             {
                 return false;
             }
-            WindowsKeyboardHook.KeyboardHookData data = Marshal.PtrToStructure<WindowsKeyboardHook.KeyboardHookData>(lParam);
+            KeyboardHookData data = Marshal.PtrToStructure<KeyboardHookData>(lParam);
             // Injected input is never filtered or tracked.
             if ((data.Flags & LlkhfInjected) != 0)
             {
@@ -366,7 +366,7 @@ namespace Briraria.Desktop.Platform
             }
             if (data.VkCode == VkSpace || IsWinKey(data.VkCode))
             {
-                WindowsKeyboardHook.ModifierTracker.Modifiers modifiers = s_tracker.Current;
+                ModifierTracker.Modifiers modifiers = s_tracker.Current;
                 // LLKHF_ALTDOWN also covers an Alt held before the tracker saw it go down.
                 TrackWinKeyDown(data.VkCode, modifiers.Alt || altDown, modifiers.Control, modifiers.Shift, modifiers.Windows, enabled);
             }
@@ -507,11 +507,11 @@ namespace Briraria.Desktop.Platform
 
             internal readonly record struct Modifiers(bool Alt, bool Control, bool Shift, bool Windows);
 
-            internal WindowsKeyboardHook.ModifierTracker.Modifiers Current
+            internal ModifierTracker.Modifiers Current
             {
                 get
                 {
-                    return new WindowsKeyboardHook.ModifierTracker.Modifiers((_state & AltMask) != 0, (_state & CtrlMask) != 0, (_state & ShiftMask) != 0, (_state & WinMask) != 0);
+                    return new ModifierTracker.Modifiers((_state & AltMask) != 0, (_state & CtrlMask) != 0, (_state & ShiftMask) != 0, (_state & WinMask) != 0);
                 }
             }
 
@@ -543,7 +543,7 @@ namespace Briraria.Desktop.Platform
                 bool shift = (_state & ShiftMask) != 0;
                 // A Win key-down counts as holding Windows itself, before its bit is checked.
                 bool windows = IsWinKey(vkCode) || (_state & WinMask) != 0;
-                if (!WindowsKeyboardHook.ShouldSuppress(vkCode, alt, control, shift, windows, enabled))
+                if (!ShouldSuppress(vkCode, alt, control, shift, windows, enabled))
                 {
                     return false;
                 }
@@ -623,7 +623,7 @@ namespace Briraria.Desktop.Platform
         }
 
         [DllImport("user32.dll", EntryPoint = "SetWindowsHookEx", SetLastError = true)]
-        private static extern nint SetWindowsHookEx(int idHook, WindowsKeyboardHook.HookProcedure lpfn, nint hMod, uint dwThreadId);
+        private static extern nint SetWindowsHookEx(int idHook, HookProcedure lpfn, nint hMod, uint dwThreadId);
 
         [DllImport("user32.dll", EntryPoint = "UnhookWindowsHookEx", SetLastError = true)]
         private static extern bool UnhookWindowsHookEx(nint hhk);
@@ -644,16 +644,16 @@ namespace Briraria.Desktop.Platform
         private static extern uint GetCurrentThreadId();
 
         [DllImport("user32.dll", EntryPoint = "PeekMessage")]
-        private static extern bool PeekMessage(out WindowsKeyboardHook.Msg lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMsg);
+        private static extern bool PeekMessage(out Msg lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax, uint wRemoveMsg);
 
         [DllImport("user32.dll", EntryPoint = "GetMessage")]
-        private static extern int GetMessage(out WindowsKeyboardHook.Msg lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
+        private static extern int GetMessage(out Msg lpMsg, nint hWnd, uint wMsgFilterMin, uint wMsgFilterMax);
 
         [DllImport("user32.dll", EntryPoint = "TranslateMessage")]
-        private static extern bool TranslateMessage(ref WindowsKeyboardHook.Msg lpMsg);
+        private static extern bool TranslateMessage(ref Msg lpMsg);
 
         [DllImport("user32.dll", EntryPoint = "DispatchMessage")]
-        private static extern nint DispatchMessage(ref WindowsKeyboardHook.Msg lpMsg);
+        private static extern nint DispatchMessage(ref Msg lpMsg);
 
         [DllImport("user32.dll", EntryPoint = "PostThreadMessage", SetLastError = true)]
         private static extern bool PostThreadMessage(uint idThread, uint msg, nint wParam, nint lParam);
