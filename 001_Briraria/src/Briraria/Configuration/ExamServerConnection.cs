@@ -140,9 +140,9 @@ namespace Briraria.Configuration {
 				if(!name.EndsWith(
 					ConfigFileName,
 					StringComparison.OrdinalIgnoreCase)) continue;
-				using var stream2 = asm.GetManifestResourceStream(name);
-				if(stream2 == null) continue;
-				var set = Read(stream2);
+				using var resource = asm.GetManifestResourceStream(name);
+				if(resource == null) continue;
+				var set = Read(resource);
 				if(set.GetClients().Count > 0) return set;
 			}
 			return null;
