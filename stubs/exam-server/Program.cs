@@ -15,7 +15,7 @@ using System.Text.Json.Nodes;
 using Briraria.Host.Contracts;
 using Briraria.Security;
 
-var configPath = Option("--config") ?? FindUp(Path.Combine("001_Briraria", "exam-server.json"));
+var configPath = Option("--config") ?? FindUp(Path.Combine("Briraria", "exam-server.json"));
 var referencePath = Option("--os-reference");
 using var config = JsonDocument.Parse(File.ReadAllText(configPath));
 var clients = config.RootElement.GetProperty("clients").EnumerateArray()
